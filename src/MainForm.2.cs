@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Drawing;
 using System.Net.NetworkInformation;
 using System.Windows.Forms;
-using FennoRio.Optimization.Core;
 
 namespace FennoRio.TcpTweaker;
 
@@ -162,7 +161,7 @@ public sealed partial class MainForm : Form
         string[] speedPresets = ["50 Mbps", "100 Mbps", "500 Mbps", "1 Gbps", "2.5 Gbps", "10 Gbps"];
         foreach (var preset in speedPresets)
         {
-            var btn = Theme.CreateButton(preset, Theme.Surface, Theme.Cobalt, isSecondary: true, height: 26);
+            var btn = Theme.CreateButton(preset, Theme.Surface, Theme.Cobalt, outline: true, height: 26);
             btn.Padding = new Padding(8, 2, 8, 2);
             btn.Click += (_, _) =>
             {
@@ -210,7 +209,7 @@ public sealed partial class MainForm : Form
         ];
         foreach (var preset in latencyPresets)
         {
-            var btn = Theme.CreateButton(preset.Desc, Theme.Surface, Theme.Cobalt, isSecondary: true, height: 26);
+            var btn = Theme.CreateButton(preset.Desc, Theme.Surface, Theme.Cobalt, outline: true, height: 26);
             btn.Padding = new Padding(8, 2, 8, 2);
             btn.Click += (_, _) =>
             {
@@ -292,7 +291,7 @@ public sealed partial class MainForm : Form
             // for its own preset.
             var label = preset.Label;
             var bytes = preset.Bytes;
-            var btn = Theme.CreateButton(label, Theme.Surface, Theme.Cobalt, isSecondary: true, height: 26);
+            var btn = Theme.CreateButton(label, Theme.Surface, Theme.Cobalt, outline: true, height: 26);
             btn.Padding = new Padding(6, 2, 6, 2);
             btn.Margin = new Padding(2, 2, 2, 2);
             btn.Click += (_, _) =>
@@ -327,7 +326,7 @@ public sealed partial class MainForm : Form
         var buttonPanel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.RightToLeft, AutoSize = true };
         var applyBtn = Theme.CreateButton("✓ Apply Changes", Theme.Orange, Color.White, false, 30);
         applyBtn.Click += (_, _) => ApplyPendingChanges();
-        var clearStageBtn = Theme.CreateButton("Clear", Theme.Surface, Theme.Muted, isSecondary: true, height: 30);
+        var clearStageBtn = Theme.CreateButton("Clear", Theme.Surface, Theme.Muted, outline: true, height: 30);
         clearStageBtn.Click += (_, _) => ClearPendingChanges();
         buttonPanel.Controls.AddRange([applyBtn, clearStageBtn]);
         actionGrid.Controls.Add(buttonPanel, 1, 0);

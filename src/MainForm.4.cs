@@ -7,14 +7,6 @@ namespace FennoRio.TcpTweaker;
 
 public sealed partial class MainForm : Form
 {
-    private DataGridView adapterInfoGrid;
-    private DataGridView pingGrid;
-    private Button startPingButton;
-    private ProgressBar mtuProgressBar;
-    private Label mtuResultLabel;
-    private ListBox backupsListBox;
-    private TextBox auditLogTextBox;
-
     /// <summary>
     /// Builds the diagnostics page as a nested tab control with two sub-tabs, steered by a
     /// HorizontalTabMenu. It assigns the adapterInfoGrid, mtuProgressBar, mtuResultLabel, pingGrid

@@ -294,12 +294,14 @@ public sealed partial class MainForm : Form
         await InspectAsync("Reading network configuration", () =>
         {
             var notices = new List<string>();
+            T Capture<T>(Func<T> read, T fallback, string feature)
+            { var value = CommandRunner.InspectionCancellation.Value; value.ThrowIfCancellationRequested(); try { return read(); } catch (Exception exception) when (exception is not OperationCanceledException) { notices.Add($"{feature}: {exception.Message}"); return fallback; } }
             var discoveredAdapters = NetworkService.GetNetworkAdapters();
             var selected = discoveredAdapters.FirstOrDefault(a => a.Id == selectedId) ?? discoveredAdapters.FirstOrDefault();
             var tcp = NetworkService.ReadCurrentTcpGlobalSettings();
             var adapter = selected == null ? new() : NetworkService.ReadAdapterSettings(selected.Id);
             var path = selected == null ? null : NetworkService.FindDriverSubKey(selected.Id);
-            var driver = Capture(() => NetworkService.InspectDriverState(path), new(), "Driver inspection");
+            var driver = Capture(() => DriverInspection.Read(path), new(), "Driver inspection");
             // WLAN state is read only when an interface with the selected adapter's name is
             // wireless or named like Wi-Fi; otherwise it stays null, which disables the
             // auto-connect checkbox.

@@ -367,11 +367,11 @@ public sealed partial class MainForm
 
         // With RightToLeft flow, Apply is the rightmost button.
         var buttonFlow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.RightToLeft };
-        var applyButton = Theme.CreateButton("✔ Apply Changes", Theme.Orange, Color.White, filled: false, height: 34);
+        var applyButton = Theme.CreateButton("✔ Apply Changes", Theme.Orange, Color.White, outline: false, height: 34);
         applyButton.Click += (_, _) => ApplyPendingChanges();
-        var stageButton = Theme.CreateButton("＋ Stage Changes", Theme.Turquoise, Color.White, filled: false, height: 34);
+        var stageButton = Theme.CreateButton("＋ Stage Changes", Theme.Turquoise, Color.White, outline: false, height: 34);
         stageButton.Click += (_, _) => StageAdvancedSelections();
-        var resetButton = Theme.CreateButton("🔄 Reset", Theme.Surface, Theme.Cobalt, filled: true, height: 34);
+        var resetButton = Theme.CreateButton("🔄 Reset", Theme.Surface, Theme.Cobalt, outline: true, height: 34);
         // Reset reloads the same live data as the Current choice.
         resetButton.Click += (_, _) => RefreshAllData();
         buttonFlow.Controls.AddRange(new Control[] { applyButton, stageButton, resetButton });

@@ -120,7 +120,7 @@ namespace FennoRio.TcpTweaker
         private CheckBox wifiScanCheckBox = null!;
         private Label ipv6StateLabel = null!;
 
-        private readonly SplashScreenForm splashScreen;
+        private readonly SplashScreenForm? splashScreen;
         private CancellationTokenSource? inspectionCancellation;
         private readonly ToolStripButton cancelInspectionButton;
 
@@ -129,6 +129,29 @@ namespace FennoRio.TcpTweaker
         private Dictionary<string, DriverPropertyState> driverStates = new Dictionary<string, DriverPropertyState>(StringComparer.OrdinalIgnoreCase);
         private string? inspectedDriverPath;
         private bool? wifiAutoconfig;
+
+        public MainForm(SplashScreenForm? splash = null)
+        {
+            // BuildLayout reads isAdministrator for the badge and the elevate button.
+            isAdministrator = NetworkService.IsAdministrator();
+            splashScreen = splash;
+            Text = "FennoRio.com TCP Tweaker";
+            Size = new Size(1320, 860);
+            StartPosition = FormStartPosition.CenterScreen;
+            splashScreen?.UpdateProgress(20, "Building workspace...");
+            BuildLayout();
+            // InspectAsync disables every top-level control but the status strip, so the cancel
+            // button lives there and is shown only while an inspection runs.
+            cancelInspectionButton = new ToolStripButton("✖ Cancel") { Visible = false };
+            statusStrip.Items.Add(cancelInspectionButton);
+            splashScreen?.UpdateProgress(70, "Building menus...");
+            BuildMenu();
+            Load += HandleFormLoad;
+            FormClosing += HandleFormClosing;
+            cancelInspectionButton.Click += HandleCancelInspectionClick;
+            hostsEditorBox.TextChanged += HandleHostsEditorTextChanged;
+            splashScreen?.UpdateProgress(90, "Inspecting network configuration...");
+        }
 
         private void BuildMenu()
         {
