@@ -191,7 +191,7 @@ namespace FennoRio.TcpTweaker
                         using var ping = new System.Net.NetworkInformation.Ping();
                         // Each target gets a 1200 ms timeout. Any exception or non-success reply
                         // moves on to the next host.
-                        var reply = await ping.SendPingAsync(host, 1200);
+                        var reply = await ping.SendPingAsync(NetworkService.ProbeTarget(host), 1200);
                         if (reply.Status == System.Net.NetworkInformation.IPStatus.Success && reply.RoundtripTime >= 0)
                         {
                             // Floored at 1 ms, because a 0 ms reply would later be rejected by the
@@ -222,7 +222,7 @@ namespace FennoRio.TcpTweaker
                         {
                             using var tcp = new System.Net.Sockets.TcpClient();
                             var sw = System.Diagnostics.Stopwatch.StartNew();
-                            var connectTask = tcp.ConnectAsync(host, port);
+                            var connectTask = tcp.ConnectAsync(NetworkService.ProbeTarget(host), port);
                             // A 1500 ms race caps each connect. A losing connect is not cancelled
                             // and is left to the TcpClient disposal at the end of the using scope.
                             if (await System.Threading.Tasks.Task.WhenAny(connectTask, System.Threading.Tasks.Task.Delay(1500)) == connectTask)

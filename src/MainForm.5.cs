@@ -60,6 +60,9 @@ public sealed partial class MainForm
         dnsStack.Controls.Add(new Label { Text = "Secondary IPv4 DNS Server:", Font = Theme.BodyBoldFont, ForeColor = Theme.DarkText, AutoSize = true });
         secondaryDnsBox = new TextBox { Width = 760, Font = Theme.BodyFont, Margin = new Padding(0, 4, 0, 18) };
         dnsStack.Controls.Add(secondaryDnsBox);
+        // Now that both boxes exist they take the addresses of the resolver selected above, so
+        // Apply with the default selection sets that resolver instead of automatic DNS.
+        OnDnsPresetChanged();
 
         var dnsActions = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight };
         var applyDnsBtn = Theme.CreateButton("✔ Apply DNS to Active Adapter", Theme.Turquoise, Color.White, false, 34);

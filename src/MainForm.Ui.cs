@@ -350,7 +350,7 @@ namespace FennoRio.TcpTweaker
                 var congestion = val <= 2 ? "default" : "cubic";
                 // Speeds 1–2 pin a 64 KB window with restricted tuning and the default provider;
                 // faster speeds leave the window to auto-tuning with cubic.
-                var windowSize = val <= 2 ? "65535 (64 KB)" : "Default (Auto-Tuning)";
+                var windowSize = val <= 2 ? "65535 (64 KB)" : "Default (Auto)";
 
                 if (tcpControlCombos.TryGetValue("AutoTuningLevel", out var cbAuto))
                     SelectMatchingOrFirst(cbAuto, autoTune);

@@ -236,6 +236,13 @@ public static class NetworkService
     }
 
     /// <summary>
+    /// The probe setting: when FENNORIO_PROBE_HOST is set, every ping and TCP probe is sent to
+    /// that host instead of the one named; labels and shown targets stay as they are.
+    /// </summary>
+    public static string ProbeTarget(string host) =>
+        Environment.GetEnvironmentVariable("FENNORIO_PROBE_HOST") is { Length: > 0 } probe ? probe : host;
+
+    /// <summary>
     /// Runs an ICMP Don't-Fragment probe on the system route to <paramref name="targetHost"/>
     /// and reports the largest payload size that succeeds. The recommended MTU is that payload
     /// plus 28 bytes of IPv4+ICMP headers.
@@ -251,7 +258,7 @@ public static class NetworkService
             progress?.Report($"Testing {payload + 28} bytes on the system route to {targetHost}...");
             // Don't-Fragment is set so that an oversized packet comes back as packet-too-big
             // instead of being split along the route.
-            var reply = await ping.SendPingAsync(targetHost, 1500,
+            var reply = await ping.SendPingAsync(ProbeTarget(targetHost), 1500,
                 new byte[payload], new PingOptions(64, dontFragment: true));
             return reply.Status;
         });
@@ -297,7 +304,7 @@ public static class NetworkService
             {
                 try
                 {
-                    PingReply reply = ping.Send(host, 1500);
+                    PingReply reply = ping.Send(ProbeTarget(host), 1500);
                     if (reply.Status == IPStatus.Success) rtts.Add(reply.RoundtripTime);
                     else failures++;
                 }

@@ -94,8 +94,8 @@ internal static class UiSmokeTests
             }
             }
         }
-        form.Close();
         Console.WriteLine($"Rendered {tabs.TabPages.Count} tabs at two window sizes. No write actions invoked.");
+        form.Close();
         return 0;
     }
 
