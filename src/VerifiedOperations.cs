@@ -63,9 +63,11 @@ public static class VerifiedOperations
     {
         foreach (var value in addresses) if (!IPAddress.TryParse(value, out var address) || address.AddressFamily != AddressFamily.InterNetwork) throw new ArgumentException("Invalid DNS recovery address.");
         var common = RecoveryService.AdapterScript(id);
-        using var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + id)
-            ?? throw new InvalidOperationException("DNS configuration could not be captured.");
-        var original = key.GetValue("NameServer")?.ToString() ?? "";
+        string original;
+        // The key is closed before PowerShell changes it, so the readback below opens it afresh.
+        using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + id)
+            ?? throw new InvalidOperationException("DNS configuration could not be captured."))
+            original = key.GetValue("NameServer")?.ToString() ?? "";
         var normalizedOriginal = string.IsNullOrWhiteSpace(original) ? "" : string.Join(',', original.Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries));
         // An empty registry value is recorded as "automatic" so restore resets rather than writing
         // an empty list.
