@@ -250,9 +250,11 @@ public static class NetworkService
     public static async Task<int> DetectOptimalMtuAsync(string targetHost = "1.1.1.1",
         IProgress<string>? progress = null)
     {
-        using Ping ping = new();
         return await ProbeMtuAsync(async payload =>
         {
+            // One Ping per probe: Mono's Ping may still count the previous send as in progress
+            // when the await returns.
+            using Ping ping = new();
             // The reported size includes the 28 header bytes, so progress shows the candidate MTU
             // and not the payload.
             progress?.Report($"Testing {payload + 28} bytes on the system route to {targetHost}...");

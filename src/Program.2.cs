@@ -96,6 +96,8 @@ internal static class UiSmokeTests
         }
         Console.WriteLine($"Rendered {tabs.TabPages.Count} tabs at two window sizes. No write actions invoked.");
         form.Close();
+        if (!form.IsDisposed) throw new InvalidOperationException("Exit did not close the window.");
+        Console.WriteLine("PASS UI exit closes the window");
         return 0;
     }
 
@@ -136,6 +138,13 @@ internal static class UiSmokeTests
         void set(string name, object? value) => typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(form, value);
         object? invokePrivate(string name, params object?[]? args) => typeof(MainForm).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, args);
         void Check(bool condition, string message) { if (!condition) throw new InvalidOperationException(message); }
+
+        // The initial inspection filled the window from the stand-ins (netsh, PowerShell, hosts).
+        var tcpCombos = field<Dictionary<string, ComboBox>>("tcpControlCombos");
+        Check(field<ToolStripStatusLabel>("statusLabel").Text.StartsWith("Settings refreshed") && field<ComboBox>("adapterCombo").Items.Count > 0
+            && tcpCombos["AutoTuningLevel"].Text != "Unavailable" && tcpCombos["CongestionProvider"].Text != "Unavailable"
+            && field<TextBox>("hostsEditorBox").Text == NetworkService.ReadHostsFile() && field<ListBox>("qosActiveListBox").Items.Count > 0, "Initial inspection did not fill the window.");
+        Console.WriteLine("PASS UI start fills adapters, TCP values, hosts and QoS");
 
         // Stays false unless the apply callback runs, proving a cancelled read never reaches the
         // controls.
@@ -223,5 +232,100 @@ internal static class UiSmokeTests
         Check(((BackupListItem)backups.SelectedItem!).Snapshot.Id == first.Id, "Backup selection followed a changed list index.");
         invokePrivate("RefreshBackupsList");
         Console.WriteLine("PASS UI backup selection is stable across reordering");
+
+        // A value changed in the netsh stand-in shows after a refresh; the original is put back.
+        var rss = tcpCombos["ReceiveSideScaling"].Text;
+        var otherRss = rss == "enabled" ? "disabled" : "enabled";
+        NetworkService.RunCommand("netsh", "interface tcp set global rss=" + otherRss);
+        try
+        {
+            Wait((Task)invokePrivate("RefreshAllDataAsync")!);
+            Check(tcpCombos["ReceiveSideScaling"].Text == otherRss, "Refresh did not show the changed netsh value.");
+        }
+        finally { NetworkService.RunCommand("netsh", "interface tcp set global rss=" + rss); Wait((Task)invokePrivate("RefreshAllDataAsync")!); }
+        Console.WriteLine("PASS UI refresh shows the values the stand-ins hold");
+
+        // Combos, the speed slider, presets, the Advanced tab and the BDP buttons reach the pending
+        // list; Clear empties it.
+        var pending = field<Dictionary<string, PendingChange>>("pendingChanges");
+        var pendingList = field<ListBox>("pendingListBox");
+        var windowOptions = tcpCombos["TcpWindowSize"].Items.Count;
+        invokePrivate("StageSpeedOptimizedSettings", 6);
+        Check(tcpCombos["TcpWindowSize"].Items.Count == windowOptions && !pending.ContainsKey("TcpWindowSize"), "Speed slider staged an RWIN option the catalog lacks.");
+        tcpCombos["Timestamps"].SelectedItem = tcpCombos["Timestamps"].Items.Cast<object>().First(o => o.ToString() != tcpCombos["Timestamps"].Text);
+        Check(pending.ContainsKey("Timestamps"), "A combo pick was not staged.");
+        var advanced = field<Dictionary<string, ComboBox>>("advancedControlCombos").First(c => c.Value.Items.Count > 1 && !pending.ContainsKey(c.Key));
+        advanced.Value.SelectedIndex = advanced.Value.SelectedIndex == 0 ? 1 : 0;
+        Check(pending.ContainsKey(advanced.Key), "An Advanced tab pick was not staged.");
+        invokePrivate("ApplyPreset", "gaming");
+        Check(Catalog.Presets.Single(p => p.Id == "gaming").Tweaks.Keys.All(pending.ContainsKey), "The Gaming preset was not staged.");
+        invokePrivate("ClearPendingChanges");
+        field<TextBox>("bdpSpeedBox").Text = "100";
+        field<TextBox>("bdpLatencyBox").Text = "40";
+        invokePrivate("StageBdpRecommendation");
+        Check(pending["AutoTuningLevel"].NewValue == "restricted", "The BDP auto-tuning recommendation was not staged.");
+        invokePrivate("StageBdpRwinRecommendation");
+        Check(pending["TcpWindowSize"].NewValue == "500000" && pendingList.Items.Count == pending.Count, "The BDP RWIN recommendation was not staged.");
+        invokePrivate("ClearPendingChanges");
+        Check(pending.Count == 0 && pendingList.Items.Count == 0 && field<ToolStripStatusLabel>("pendingCountLabel").Text == "Pending changes: 0", "Clear left staged changes.");
+        Console.WriteLine("PASS UI staging reaches the pending list and Clear empties it");
+
+        // 1000 Mbps at 20 ms is 2,500,000 bytes, inside the normal auto-tuning range.
+        field<TextBox>("bdpSpeedBox").Text = "1000";
+        field<TextBox>("bdpLatencyBox").Text = "20";
+        invokePrivate("CalculateBdp");
+        Check(field<Label>("bdpResultMbLabel").Text.Contains("2,500,000 Bytes") && field<Label>("bdpAutoTuningLabel").Text.EndsWith("normal (Recommended for Gigabit & modern broadband - scales to 16 MB)"), "BDP figures do not follow the inputs.");
+        Console.WriteLine("PASS UI BDP calculator derives BDP, RWIN and auto-tuning from the inputs");
+
+        // run.sh points the probes at this machine, so the live ping measures a real round trip.
+        field<TextBox>("bdpLatencyBox").Text = "";
+        Wait((Task)invokePrivate("MeasureLivePingForBdpAsync")!);
+        Check(int.TryParse(field<TextBox>("bdpLatencyBox").Text, out var rtt) && rtt >= 1 && field<Label>("bdpResultMbLabel").Text.StartsWith("BDP: "), "Live ping did not fill the latency box.");
+        Console.WriteLine("PASS UI live ping fills the BDP latency box");
+
+        Wait((Task)invokePrivate("RunLatencyBenchmarkAsync")!);
+        var pingRows = field<DataGridView>("pingGrid").Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow).ToList();
+        Check(pingRows.Count == 4 && pingRows.All(r => (string)r.Cells[6].Value != "Unreachable"), "Latency benchmark did not measure four targets.");
+        Console.WriteLine("PASS UI latency benchmark fills four measured rows");
+
+        var selected = field<NetworkAdapterInfo>("selectedAdapter");
+        invokePrivate("RefreshDiagnostics");
+        var diagnostics = field<DataGridView>("adapterInfoGrid");
+        Check((string)diagnostics.Rows[0].Cells[1].Value == selected.Name && (string)diagnostics.Rows[4].Cells[1].Value == selected.IpAddress, "Diagnostics do not show the selected adapter.");
+        Console.WriteLine("PASS UI diagnostics grid shows the selected adapter");
+
+        // The DNS boxes hold the addresses of the resolver the tab starts with.
+        Check(field<TextBox>("primaryDnsBox").Text == Catalog.DnsResolvers[0].PrimaryIpv4 && field<TextBox>("secondaryDnsBox").Text == Catalog.DnsResolvers[0].SecondaryIpv4, "DNS boxes do not match the selected resolver.");
+        Console.WriteLine("PASS UI DNS boxes follow the selected resolver");
+
+        // The data file of the WLAN stand-in lists its access points; without it there is no
+        // interface.
+        var wifiData = Environment.GetEnvironmentVariable("WLANAPI_DATA")!;
+        var accessPoints = File.ReadLines(wifiData).Count(l => l.StartsWith("ap "));
+        Wait((Task)invokePrivate("ReadWifiSnapshotAsync")!);
+        Check(field<DataGridView>("wifiGrid").Rows.Cast<DataGridViewRow>().Count(r => !r.IsNewRow) == accessPoints, "Wi-Fi scan did not list the access points.");
+        Environment.SetEnvironmentVariable("WLANAPI_DATA", null);
+        try { Wait((Task)invokePrivate("ReadWifiSnapshotAsync")!); }
+        finally { Environment.SetEnvironmentVariable("WLANAPI_DATA", wifiData); }
+        Check(field<Label>("wifiScanStatusLabel").Text == "No WLAN interfaces found.", "A missing WLAN interface was not reported.");
+        Console.WriteLine("PASS UI Wi-Fi scan lists the stand-in's access points");
+
+        // The Linux adapters have no GUID, which the per-adapter capture requires, so the global
+        // values are captured with no adapter selected.
+        set("selectedAdapter", null);
+        var snapshot = (Task<BackupSnapshot?>)invokePrivate("CreateManualSnapshotAsync")!;
+        try { Wait(snapshot); }
+        finally { set("selectedAdapter", selected); }
+        Check(snapshot.Result!.Recovery.Any(e => e.Kind == "tcp") && ((BackupListItem)backups.SelectedItem!).Snapshot.Id == snapshot.Result.Id, "Manual backup was not saved and listed.");
+        Console.WriteLine("PASS UI manual backup journals registry and TCP values and lists them");
+
+        // explorer.exe's stand-in records each folder it is asked to open.
+        var explorerLog = Path.Combine(Environment.GetEnvironmentVariable("STUB_STATE")!, "explorer.log");
+        var opened = File.Exists(explorerLog) ? File.ReadAllLines(explorerLog).Length : 0;
+        typeof(MainForm).GetMethod("OpenDirectory", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [BackupService.BackupDirectory]);
+        var waitExplorer = Stopwatch.StartNew();
+        while ((!File.Exists(explorerLog) || File.ReadAllLines(explorerLog).Length == opened) && waitExplorer.Elapsed < TimeSpan.FromSeconds(10)) Thread.Sleep(50);
+        Check(File.ReadAllLines(explorerLog).Last() == "explorer " + BackupService.BackupDirectory, "Explorer did not receive the backups folder.");
+        Console.WriteLine("PASS UI open folder hands the folder to Explorer");
     }
 }

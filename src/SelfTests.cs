@@ -203,10 +203,176 @@ public static class SelfTests
         // Clears the static hooks so later code in the same process cannot reach the in-memory
         // fakes.
         RecoveryService.RegistryReader = null; RecoveryService.RegistryWriter = null;
+        StandInJobs(Test);
         BackupService.TestDirectory = null;
         Console.WriteLine($"{passed} passed, {failed} failed. No live registry or network writes were performed.");
         // A nonzero exit code lets a script or CI step detect any failure.
         return failed != 0 ? 1 : 0;
+    }
+
+    /// <summary>
+    /// The jobs that run through the stand-ins run.sh provides (netsh, ipconfig, PowerShell,
+    /// Mono's registry, the hosts file, the WLAN data and the probe host). Each test puts back
+    /// what it changed.
+    /// </summary>
+    private static void StandInJobs(Action<string, Action> Test)
+    {
+        var state = Environment.GetEnvironmentVariable("STUB_STATE") ?? "";
+        void Preserving(string file, Action test)
+        {
+            var path = Path.Combine(state, file);
+            var saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+            try { test(); }
+            finally { if (saved is null) File.Delete(path); else File.WriteAllBytes(path, saved); }
+        }
+        BackupSnapshot Journal(Action writes)
+        {
+            var journal = BackupService.CreateSnapshot(new Dictionary<string, string>(), "operation");
+            using (BackupService.BeginJournal(journal)) writes();
+            return journal;
+        }
+        const string Tcpip = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters";
+        // The PowerShell stand-in lists every GUID key under Interfaces as an adapter.
+        var adapterId = Guid.NewGuid().ToString("B");
+        var adapterKey = Tcpip + @"\Interfaces\" + adapterId;
+        string NameServer() { using var key = Registry.LocalMachine.OpenSubKey(adapterKey); return key?.GetValue("NameServer")?.ToString() ?? ""; }
+        string Mtu() => CommandRunner.PowerShell(RecoveryService.AdapterScript(adapterId) + "(Get-NetIPInterface -InterfaceIndex $a.ifIndex -AddressFamily IPv4 -PolicyStore ActiveStore).NlMtuBytes");
+
+        Test("Applied netsh, PowerShell-read and registry values are verified and journaled", () => Preserving("netsh-tcp.conf", () =>
+        {
+            var before = NetworkService.ReadCurrentTcpGlobalSettings();
+            var timestamps = before["Timestamps"] == "enabled" ? "disabled" : "enabled";
+            var heuristics = before["ScalingHeuristics"] == "enabled" ? "disabled" : "enabled";
+            var journal = Journal(() =>
+            {
+                Assert(NetworkService.ApplyGlobalNetsh("timestamps", timestamps).ok && NetworkService.ApplyCongestionProvider("newreno").ok);
+                Assert(NetworkService.ApplyGlobalNetsh("heuristics", heuristics).ok && NetworkService.WriteRegistryDword(Tcpip, "DefaultTTL", 65).ok);
+            });
+            try
+            {
+                var after = NetworkService.ReadCurrentTcpGlobalSettings();
+                Assert(after["Timestamps"] == timestamps && after["CongestionProvider"] == "newreno" && after["ScalingHeuristics"] == heuristics && after["DefaultTTL"] == "65");
+                var stored = BackupService.LoadAllBackups().Single(b => b.Snapshot.Id == journal.Id).Snapshot;
+                Assert(stored.Recovery.Single(e => e.Name == "timestamps").Value == before["Timestamps"] && !stored.Recovery.Single(e => e.Name == "DefaultTTL").Exists);
+            }
+            finally { RecoveryService.Restore(journal); }
+        }));
+        Test("Restore writes recorded values back and journals the values it replaces", () => Preserving("netsh-tcp.conf", () =>
+        {
+            var original = RecoveryService.ReadTcp("rsc");
+            var journal = Journal(() => RecoveryService.SetTcp("rsc", original == "enabled" ? "disabled" : "enabled"));
+            var stored = BackupService.LoadAllBackups().Count;
+            RecoveryService.Restore(journal);
+            Assert(RecoveryService.ReadTcp("rsc") == original && BackupService.LoadAllBackups().Count == stored + 1);
+        }));
+        Test("Unknown netsh command and unreadable TCP value are failures", () =>
+        {
+            SelfTests.ExpectException(() => NetworkService.RunCommand("netsh", "interface tcp set global rss"));
+            SelfTests.ExpectException(() => NetworkService.ApplyGlobalNetsh("rss", "sometimes"));
+        });
+        Test("Operations and their failures are written to the audit log", () =>
+        {
+            var (ok, message) = NetworkService.Attempt(() => { }, "Audit log fixture.");
+            var (failed, _) = NetworkService.Attempt(() => throw new IOException("audit failure fixture"), "Unreached.");
+            Assert(ok && !failed && BackupService.ReadAuditLogs().Contains(message) && BackupService.ReadAuditLogs().Contains("Operation failed: audit failure fixture"));
+        });
+        Test("Restore point is created and verified by sequence number", () => Preserving("powershell.json", () =>
+            Assert(NetworkService.CreateRestorePoint().ok)));
+        Test("DNS cache flush reaches ipconfig", () => Assert(NetworkService.FlushDnsCache().Contains("Successfully flushed")));
+        Test("Network reset creates a restore point, then resets netsh", () => Preserving("netsh-tcp.conf", () => Preserving("powershell.json", () =>
+        {
+            string Points() => CommandRunner.PowerShell("@(Get-ComputerRestorePoint).Count");
+            var points = int.Parse(Points());
+            NetworkService.RunCommand("netsh", "interface tcp set global rss=disabled");
+            Assert(NetworkService.ResetTcpStack().Contains("Restart required") && RecoveryService.ReadTcp("rss") == "enabled" && int.Parse(Points()) == points + 1);
+        })));
+        Test("DNS servers are set, reset and restored on a GUID adapter", () => Preserving("powershell.json", () =>
+        {
+            using (Registry.LocalMachine.CreateSubKey(adapterKey)) { }
+            try
+            {
+                VerifiedOperations.Dns(adapterId, "1.1.1.1", "1.0.0.1");
+                Assert(NameServer() == "1.1.1.1,1.0.0.1");
+                var journal = Journal(() => VerifiedOperations.Dns(adapterId, "", ""));
+                Assert(NameServer() == "");
+                RecoveryService.Restore(journal);
+                Assert(NameServer() == "1.1.1.1,1.0.0.1");
+                // The adapters the window lists have no GUID here, so the window's path refuses them.
+                foreach (var adapter in NetworkService.GetNetworkAdapters().Take(1))
+                    Assert(!NetworkService.SetAdapterDns(adapter.Name, "1.1.1.1", "").ok);
+            }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(adapterKey, false); }
+        }));
+        Test("Hosts file is saved with a recovery journal and read back", () =>
+        {
+            var original = NetworkService.ReadHostsFile();
+            var edited = original + "\r\n# saved by self-test";
+            try
+            {
+                var (ok, message) = NetworkService.SaveHostsFile(edited);
+                var journalId = message[(message.LastIndexOf(' ') + 1)..];
+                Assert(ok && NetworkService.ReadHostsFile() == edited && BackupService.LoadAllBackups().Single(b => b.Snapshot.Id == journalId).Snapshot.Recovery.Single().Kind == "hosts");
+            }
+            finally { NetworkService.SaveHostsFile(original); }
+        });
+        Test("Game QoS policy is created, listed and removed", () => Preserving("powershell.json", () =>
+        {
+            var name = "FennoRio-" + Catalog.QosProfiles[0].Id;
+            Assert(NetworkService.ApplyGameQosPolicy(Catalog.QosProfiles[0]).ok && NetworkService.GetActiveQosPolicies().Contains(name));
+            Assert(NetworkService.RemoveGameQosPolicy(name).ok && !NetworkService.GetActiveQosPolicies().Contains(name));
+        }));
+        Test("Driver properties and power saving are written on a GUID adapter's driver key", () =>
+        {
+            var driver = @"SYSTEM\CurrentControlSet\Control\Class\{4d36e972-e325-11ce-bfc1-08002be10318}\0900";
+            using (var key = Registry.LocalMachine.CreateSubKey(driver))
+            {
+                key.SetValue("NetCfgInstanceId", adapterId);
+                foreach (var keyword in new[] { "*FlowControl", "*EnergyEfficientEthernet" })
+                {
+                    key.SetValue(keyword, "1");
+                    using var choices = key.CreateSubKey(@"Ndi\Params\" + keyword + @"\enum");
+                    choices.SetValue("0", "Disabled"); choices.SetValue("1", "Enabled");
+                }
+            }
+            try
+            {
+                var states = DriverInspection.Read(NetworkService.FindDriverSubKey(adapterId)!);
+                Assert(states["*FlowControl"].IsChange("0") && !states["*ReceiveBuffers"].CanEdit);
+                Assert(NetworkService.WriteDriverProperty(driver, "*FlowControl", "0").ok && NetworkService.ReadDriverProperty(driver, "*FlowControl") == "0");
+                SelfTests.ExpectException(() => NetworkService.WriteDriverProperty(driver, "*FlowControl", "7"));
+                Assert(NetworkService.DisableAdapterPowerSaving(driver).ok && NetworkService.ReadDriverProperty(driver, "*EnergyEfficientEthernet") == "0");
+            }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(driver, false); }
+        });
+        Test("WLAN auto-connect, IPv6 binding and MTU are changed and restored on stand-in adapters", () => Preserving("powershell.json", () =>
+        {
+            var wlan = File.ReadLines(Environment.GetEnvironmentVariable("WLANAPI_DATA")!).First(l => l.StartsWith("interface ")).Split(' ')[1];
+            using (Registry.LocalMachine.CreateSubKey(adapterKey)) { }
+            try
+            {
+                var journal = Journal(() => { VerifiedOperations.Wifi(wlan, false); VerifiedOperations.Ipv6(adapterId, false); VerifiedOperations.Mtu(adapterId, 1400); });
+                Assert(!VerifiedOperations.ReadWifi(wlan) && !VerifiedOperations.ReadIpv6(adapterId) && Mtu() == "1400");
+                RecoveryService.Restore(journal);
+                Assert(VerifiedOperations.ReadWifi(wlan) && VerifiedOperations.ReadIpv6(adapterId) && Mtu() == "1500");
+                SelfTests.ExpectException(() => VerifiedOperations.Mtu(adapterId, 9001));
+            }
+            finally { Registry.LocalMachine.DeleteSubKeyTree(adapterKey, false); }
+        }));
+        Test("Prefer IPv4 sets DisabledComponents bit 0x20 and keeps the other bits", () =>
+        {
+            const string Tcpip6 = @"SYSTEM\CurrentControlSet\Services\Tcpip6\Parameters";
+            var journal = Journal(() => NetworkService.WriteRegistryDword(Tcpip6, "DisabledComponents", 0x01));
+            try
+            {
+                Assert(NetworkService.SetIpv4PrecedenceOverIpv6().ok);
+                using var key = Registry.LocalMachine.OpenSubKey(Tcpip6);
+                Assert((int)key!.GetValue("DisabledComponents")! == 0x21);
+            }
+            finally { RecoveryService.Restore(journal); }
+        });
+        // run.sh points the probes at this machine, where every size up to the 1500 cap passes. The
+        // probe runs off this thread, whose Windows Forms context nothing pumps while it waits.
+        Test("MTU probe searches against the probe host", () => Assert(Task.Run(() => NetworkService.DetectOptimalMtuAsync()).GetAwaiter().GetResult() == 1500));
     }
 
     internal static void Assert(bool condition, string message = "Assertion failed")
