@@ -135,6 +135,22 @@ public static class SelfTests
             // with the snapshot it came from.
             Assert(imported?.Recovery.Count == 1 && imported.Id != s.Id);
         });
+        // Record writes into the innermost open journal, and a stored journal edited on disk fails
+        // its checksum and is no longer listed.
+        Test("Nested journals record separately and tampered stored backups are not listed", () =>
+        {
+            var outer = BackupService.CreateSnapshot(new Dictionary<string, string>(), "automatic");
+            var inner = BackupService.CreateSnapshot(new Dictionary<string, string>(), "automatic");
+            using (BackupService.BeginJournal(outer))
+            {
+                using (BackupService.BeginJournal(inner)) BackupService.Record(new RecoveryEntry("tcp", "global", "rss", "enabled", true, 0, ""));
+                BackupService.Record(new RecoveryEntry("tcp", "global", "rsc", "enabled", true, 0, ""));
+            }
+            Assert(inner.Recovery.Single().Name == "rss" && outer.Recovery.Single().Name == "rsc");
+            var stored = BackupService.LoadAllBackups().Single(b => b.Item2.Id == outer.Id).Item1;
+            File.WriteAllText(stored, File.ReadAllText(stored).Replace("\"enabled\"", "\"disabled\""));
+            Assert(BackupService.LoadAllBackups().All(b => b.Item2.Id != outer.Id));
+        });
         Test("MTU 1500 path", () => Assert(NetworkService.ProbeMtuAsync(_ => Task.FromResult(IPStatus.Success)).GetAwaiter().GetResult() == 1500));
         // The 28 added to the payload is the IPv4 and ICMP header size, so a 1252-byte payload
         // gives a 1280-byte MTU.
