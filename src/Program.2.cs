@@ -321,11 +321,12 @@ internal static class UiSmokeTests
 
         // explorer.exe's stand-in records each folder it is asked to open.
         var explorerLog = Path.Combine(Environment.GetEnvironmentVariable("STUB_STATE")!, "explorer.log");
-        var opened = File.Exists(explorerLog) ? File.ReadAllLines(explorerLog).Length : 0;
+        var explorerBefore = File.Exists(explorerLog) ? File.ReadAllLines(explorerLog) : [];
         typeof(MainForm).GetMethod("OpenDirectory", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, [BackupService.BackupDirectory]);
         var waitExplorer = Stopwatch.StartNew();
-        while ((!File.Exists(explorerLog) || File.ReadAllLines(explorerLog).Length == opened) && waitExplorer.Elapsed < TimeSpan.FromSeconds(10)) Thread.Sleep(50);
-        Check(File.ReadAllLines(explorerLog).Last() == "explorer " + BackupService.BackupDirectory, "Explorer did not receive the backups folder.");
+        while ((!File.Exists(explorerLog) || File.ReadAllLines(explorerLog).Length == explorerBefore.Length) && waitExplorer.Elapsed < TimeSpan.FromSeconds(10)) Thread.Sleep(50);
+        try { Check(File.ReadAllLines(explorerLog).Last() == "explorer " + BackupService.BackupDirectory, "Explorer did not receive the backups folder."); }
+        finally { File.WriteAllLines(explorerLog, explorerBefore); }
         Console.WriteLine("PASS UI open folder hands the folder to Explorer");
     }
 }
