@@ -86,13 +86,11 @@ public static class BackupService
         foreach (var entry in snapshot.Recovery) RecoveryService.Validate(entry);
     }
 
-    private static string Save(BackupSnapshot snapshot)
+    private static void Save(BackupSnapshot snapshot)
     {
         Directory.CreateDirectory(BackupDirectory);
         var kind = Kinds.TryGetValue(snapshot, out var k) ? k : "snapshot";
-        var path = Path.Combine(BackupDirectory, $"{snapshot.Timestamp:yyyyMMdd-HHmmss}-{kind}-{snapshot.Id}.json");
-        File.WriteAllText(path, JsonSerializer.Serialize(snapshot, Indented));
-        return path;
+        ExportSnapshot(snapshot, Path.Combine(BackupDirectory, $"{snapshot.Timestamp:yyyyMMdd-HHmmss}-{kind}-{snapshot.Id}.json"));
     }
 
     private static BackupSnapshot Load(string path)
