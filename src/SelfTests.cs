@@ -281,7 +281,7 @@ public static class SelfTests
             RecoveryService.Restore(journal);
             Assert(RecoveryService.ReadTcp("rsc") == original && BackupService.LoadAllBackups().Count == stored + 1);
         }));
-        Test("Unknown netsh command and unreadable TCP value are failures", () =>
+        Test("Unknown netsh command and invalid TCP value are failures", () =>
         {
             SelfTests.ExpectException(() => NetworkService.RunCommand("netsh", "interface tcp set global rss"));
             SelfTests.ExpectException(() => NetworkService.ApplyGlobalNetsh("rss", "sometimes"));
