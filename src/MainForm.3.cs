@@ -66,10 +66,12 @@ namespace FennoRio.TcpTweaker
             double bdpBytes = (bps * latencySeconds) / 8.0;
 
             string targetTuningVal;
-            // Thresholds are 16 MiB (16777216) and 1 MiB (1048576). Above 16 MiB picks
-            // "experimental", below 1 MiB picks "restricted", and everything between, both bounds
-            // included, picks "normal". The 500,000-byte example above lands on "restricted".
+            // Same thresholds, in the same order, as the level the BDP tab shows: above 16 MiB
+            // (16777216) picks "experimental", below 64 KiB (65536) "highlyrestricted", below 1 MiB
+            // (1048576) "restricted", and everything between, both bounds included, picks "normal".
+            // The 500,000-byte example above lands on "restricted".
             if (bdpBytes > 16777216.0) targetTuningVal = "experimental";
+            else if (bdpBytes < 65536.0) targetTuningVal = "highlyrestricted";
             else if (bdpBytes < 1048576.0) targetTuningVal = "restricted";
             else targetTuningVal = "normal";
 
@@ -149,12 +151,13 @@ namespace FennoRio.TcpTweaker
         /// <summary>
         /// Runs both stagers and then replaces the status text they set with a combined summary. If
         /// either input is invalid, the inner methods return silently and the summary still reports
-        /// the pending count.
+        /// the pending count. The window goes first because SetRwinValue picks an auto-tuning level
+        /// of its own; the BDP auto-tuning recommendation staged last is the one that stays.
         /// </summary>
         private void StageAllBdpRecommendations()
         {
-            StageBdpRecommendation();
             StageBdpRwinRecommendation();
+            StageBdpRecommendation();
             statusLabel.Text = $"All BDP recommendations staged ({pendingChanges.Count} pending). Click 'Apply Changes' to write.";
         }
 

@@ -262,10 +262,14 @@ internal static class UiSmokeTests
         invokePrivate("ClearPendingChanges");
         field<TextBox>("bdpSpeedBox").Text = "100";
         field<TextBox>("bdpLatencyBox").Text = "40";
-        invokePrivate("StageBdpRecommendation");
-        Check(pending["AutoTuningLevel"].NewValue == "restricted", "The BDP auto-tuning recommendation was not staged.");
-        invokePrivate("StageBdpRwinRecommendation");
+        invokePrivate("StageAllBdpRecommendations");
+        Check(pending.TryGetValue("AutoTuningLevel", out var tuning) && tuning.NewValue == "restricted", "Stage All lost the BDP auto-tuning recommendation.");
         Check(pending["TcpWindowSize"].NewValue == "500000" && pendingList.Items.Count == pending.Count, "The BDP RWIN recommendation was not staged.");
+        // 10 Mbps at 20 ms is 25,000 bytes, below 64 KiB, as the tab shows.
+        field<TextBox>("bdpSpeedBox").Text = "10";
+        field<TextBox>("bdpLatencyBox").Text = "20";
+        invokePrivate("StageBdpRecommendation");
+        Check(pending["AutoTuningLevel"].NewValue == "highlyrestricted", "A BDP below 64 KiB did not stage highlyrestricted.");
         invokePrivate("ClearPendingChanges");
         Check(pending.Count == 0 && pendingList.Items.Count == 0 && field<ToolStripStatusLabel>("pendingCountLabel").Text == "Pending changes: 0", "Clear left staged changes.");
         Console.WriteLine("PASS UI staging reaches the pending list and Clear empties it");
