@@ -34,7 +34,6 @@ export WLANAPI_DATA="${WLANAPI_DATA-$root/stubs/wlan-networks.txt}"
 export LD_LIBRARY_PATH="$sys${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 # Every ping and TCP probe goes to this machine instead of the public hosts the code names.
 export FENNORIO_PROBE_HOST="${FENNORIO_PROBE_HOST:-127.0.0.1}"
-export POWERSHELL_TELEMETRY_OPTOUT=1 POWERSHELL_UPDATECHECK=Off DOTNET_CLI_TELEMETRY_OPTOUT=1
 
 cd "$sys"
 exec xvfb-run -a -s "-screen 0 1600x1000x24" env LD_PRELOAD="$sys/libkernel32.so" mono "$exe" "$@"
