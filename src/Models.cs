@@ -64,9 +64,10 @@ public static class CommandRunner
 
     /// <summary>
     /// Inside single-quoted PowerShell strings the only escape is a doubled quote, so "it's"
-    /// becomes 'it''s'.
+    /// becomes 'it''s'. PowerShell also takes the typographic single quotes as quotes, so those
+    /// are doubled the same way.
     /// </summary>
-    public static string Literal(string value) => "'" + value.Replace("'", "''") + "'";
+    public static string Literal(string value) => "'" + System.Text.RegularExpressions.Regex.Replace(value, "['\u2018\u2019\u201A\u201B]", "$0$0") + "'";
 }
 
 public sealed record BackupListItem(string FilePath, BackupSnapshot Snapshot)

@@ -336,6 +336,8 @@ public static class SelfTests
             var name = "FennoRio-" + Catalog.QosProfiles[0].Id;
             Assert(NetworkService.ApplyGameQosPolicy(Catalog.QosProfiles[0]).ok && NetworkService.GetActiveQosPolicies().Contains(name));
             Assert(NetworkService.RemoveGameQosPolicy(name).ok && !NetworkService.GetActiveQosPolicies().Contains(name));
+            // PowerShell also ends a single-quoted literal at a typographic apostrophe.
+            Assert(NetworkService.ApplyGameQosPolicy(Catalog.QosProfiles[0] with { ExecutablePattern = "D:\\Games\\Player\u2019s Cut\\game.exe" }).ok);
         }));
         Test("Driver properties and power saving are written on a GUID adapter's driver key", () =>
         {
