@@ -456,8 +456,8 @@ namespace FennoRio.TcpTweaker
                                     continue;
                                 }
                                 var adapterTargets = PendingScope.Resolve(change, adapters);
-                                // Each adapter overwrites success and message, so only the last
-                                // adapter's result is reported.
+                                // The first adapter that fails stops the loop, so its failure is
+                                // reported and the change stays pending.
                                 foreach (var adapter in adapterTargets)
                                 {
                                     string adapterPath = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + adapter.Id;
@@ -511,6 +511,7 @@ namespace FennoRio.TcpTweaker
                                         var (ok, msg) = NetworkService.SetAdapterMtu(adapter.Name, adapter.Id, mtuSize);
                                         success = ok; message = msg;
                                     }
+                                    if (!success) break;
                                 }
                             }
                         }

@@ -492,9 +492,9 @@ public sealed partial class MainForm
     {
         if (qosActiveListBox.SelectedItem is null) return;
         var gameName = qosActiveListBox.SelectedItem.ToString() ?? "";
-        // Entries that are blank or start with "No" are treated as placeholder rows and are never
-        // sent for removal.
-        if (string.IsNullOrWhiteSpace(gameName) || gameName.StartsWith("No", StringComparison.OrdinalIgnoreCase)) return;
+        // Only application-owned policy names are sent for removal; the "none configured" and
+        // "QoS unavailable" rows are placeholders.
+        if (string.IsNullOrWhiteSpace(gameName) || !gameName.StartsWith("FennoRio-", StringComparison.Ordinal)) return;
         if (!isAdministrator)
         {
             MessageBox.Show(this, "Administrator privileges are required to remove QoS policies.", "Elevation Required", MessageBoxButtons.OK, MessageBoxIcon.Warning);

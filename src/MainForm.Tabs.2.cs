@@ -75,7 +75,8 @@ namespace FennoRio.TcpTweaker
                 Text = "Wi-Fi Signal Analyzer & WLAN Autoconfiguration",
                 Font = Theme.CardTitleFont,
                 ForeColor = Theme.Navy,
-                AutoSize = true
+                AutoSize = true,
+                UseMnemonic = false
             });
 
             // Kept in a field so later code can replace this text with scan status; the initial
@@ -206,6 +207,7 @@ namespace FennoRio.TcpTweaker
                 Font = Theme.CardTitleFont,
                 ForeColor = Theme.Navy,
                 AutoSize = true,
+                UseMnemonic = false,
                 Margin = new Padding(0, 0, 0, 6)
             });
             // MaximumSize width 1100 with height 0 lets an AutoSize label wrap at that width and

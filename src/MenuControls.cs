@@ -196,6 +196,8 @@ public sealed class HorizontalTabMenu : Panel
 
     private TabControl? linkedTabs;
 
+    private EventHandler? linkedTabsHandler;
+
     private int selectedIndex;
 
     public event EventHandler<int>? TabSelected;
@@ -238,6 +240,8 @@ public sealed class HorizontalTabMenu : Panel
 
     public void LinkTo(TabControl tabControl)
     {
+        // A second call replaces the earlier link, so the earlier control stops driving this menu.
+        if (linkedTabs is not null) linkedTabs.SelectedIndexChanged -= linkedTabsHandler;
         linkedTabs = tabControl;
 
         // FlatButtons, fixed sizing and a 0x1 item size together collapse the native header strip.
@@ -268,7 +272,7 @@ public sealed class HorizontalTabMenu : Panel
             flowLayout.Controls.Add(button);
         }
 
-        tabControl.SelectedIndexChanged += (_, _) =>
+        tabControl.SelectedIndexChanged += linkedTabsHandler = (_, _) =>
         {
             // Skips the refresh when SelectIndex already set this index, which happens when it
             // changes the linked control.

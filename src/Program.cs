@@ -36,17 +36,17 @@ namespace FennoRio.TcpTweaker
                     string? assemblyPath = typeof(Program).Assembly.Location;
                     if (string.IsNullOrEmpty(assemblyPath))
                         assemblyPath = Path.Combine(AppContext.BaseDirectory, "FennoRio TCP Tweaker.dll");
-                    // Arguments are joined with single spaces and no quoting, so any argument
-                    // containing spaces is split in the elevated process.
+                    // Each argument is quoted, so one containing spaces stays one argument in the
+                    // elevated process.
                     string escapedArgs = args != null && args.Length > 0
-                        ? (" " + string.Join(" ", args)) : "";
+                        ? (" " + string.Join(" ", args.Select(QuoteArgument))) : "";
                     psi.Arguments = $"\"{assemblyPath}\"" + escapedArgs;
                 }
                 else
                 {
                     psi.FileName = exePath;
                     if (args != null && args.Length > 0)
-                        psi.Arguments = string.Join(" ", args);
+                        psi.Arguments = string.Join(" ", args.Select(QuoteArgument));
                 }
 
                 // A true result only means the elevated process started; the caller exits and
@@ -59,6 +59,14 @@ namespace FennoRio.TcpTweaker
                 return false;
             }
         }
+
+        /// <summary>
+        /// Quotes one argument the way the Windows command-line parser reads it back: a quote is
+        /// escaped with a backslash, and backslashes before a quote or the closing quote are
+        /// doubled.
+        /// </summary>
+        private static string QuoteArgument(string arg) =>
+            "\"" + System.Text.RegularExpressions.Regex.Replace(System.Text.RegularExpressions.Regex.Replace(arg, @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\"";
 
         [STAThread]
         private static void Main(string[] args)
