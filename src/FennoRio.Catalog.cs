@@ -81,9 +81,10 @@ public static class Catalog
     };
 
     /// <summary>
-    /// Workload presets keyed by setting id. Each value is spelled exactly as one entry in that
-    /// setting's option array. For example, gaming uses "Disabled (0xFFFFFFFF)", "0%" and "1
-    /// (Enabled)", and broadband uses "16777216" for TcpWindowSize. Renaming an option string
+    /// Workload presets keyed by setting id. Each value is spelled as one entry in that setting's
+    /// option array, or as the bare number that ChoiceToken reads from it. For example, gaming
+    /// uses "Disabled (0xFFFFFFFF)", "0%" and "1 (Enabled)", and broadband uses "16777216", which
+    /// selects "16777216 (16 MB)" for TcpWindowSize. Renaming an option string
     /// therefore means updating every preset that uses it. The dictionaries are keyed by the first
     /// argument of the GlobalSettings and AdapterSettings entries. Each preset covers both lists,
     /// so stack and adapter values are staged together. The "NegativeCacheTime" key matches no
