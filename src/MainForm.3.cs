@@ -343,6 +343,7 @@ namespace FennoRio.TcpTweaker
                 Font = Theme.CardTitleFont,
                 ForeColor = Theme.Navy,
                 AutoSize = true,
+                UseMnemonic = false,
                 Margin = new Padding(0, 0, 0, 10)
             });
 
@@ -532,7 +533,8 @@ namespace FennoRio.TcpTweaker
                     Text = preset.Title,
                     Font = Theme.SectionFont,
                     ForeColor = Theme.Navy,
-                    AutoSize = true
+                    AutoSize = true,
+                    UseMnemonic = false
                 });
                 textFlow.Controls.Add(new Label
                 {

@@ -151,7 +151,7 @@ public sealed partial class MainForm : Form
             Dock = DockStyle.Fill,
             FlowDirection = FlowDirection.LeftToRight,
         };
-        pingHeaderPanel.Controls.Add(new Label { Text = "Multi-Edge Latency & Jitter Benchmark", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true });
+        pingHeaderPanel.Controls.Add(new Label { Text = "Multi-Edge Latency & Jitter Benchmark", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true, UseMnemonic = false });
         pingInnerLayout.Controls.Add(pingHeaderPanel, 0, 0);
 
         // This assigns the field that the benchmark writes its results into. Its seven columns are
@@ -345,7 +345,7 @@ public sealed partial class MainForm : Form
         logInnerLayout.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
         logInnerLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 48));
 
-        var logTitle = new Label { Text = "Persistent Audit & Operations Log", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true };
+        var logTitle = new Label { Text = "Persistent Audit & Operations Log", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true, UseMnemonic = false };
         logInnerLayout.Controls.Add(logTitle, 0, 0);
 
         // The text box is read-only, so the log can be viewed and copied but not edited. Vertical

@@ -33,7 +33,7 @@ public sealed partial class MainForm
         var dnsCard = new FennoRioCard { Dock = DockStyle.Fill, AccentColor = Theme.Turquoise, Padding = new Padding(20, 16, 20, 16) };
         var dnsStack = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
 
-        dnsStack.Controls.Add(new Label { Text = "Encrypted & Fast Public DNS Resolvers", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true, Margin = new Padding(0, 0, 0, 8) });
+        dnsStack.Controls.Add(new Label { Text = "Encrypted & Fast Public DNS Resolvers", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true, UseMnemonic = false, Margin = new Padding(0, 0, 0, 8) });
         dnsStack.Controls.Add(new Label { Text = "Switch your active network adapter to low-latency, privacy-respecting DNS resolvers with zero tracking and built-in malware blocking.", Font = Theme.BodyFont, ForeColor = Theme.DarkText, AutoSize = true, MaximumSize = new Size(1300, 0), Margin = new Padding(0, 0, 0, 16) });
 
         dnsStack.Controls.Add(new Label { Text = "Select DNS Provider:", Font = Theme.SectionFont, ForeColor = Theme.Navy, AutoSize = true, Margin = new Padding(0, 0, 0, 4) });
@@ -249,14 +249,14 @@ public sealed partial class MainForm
         var driverCard = new FennoRioCard { Dock = DockStyle.Fill, AccentColor = Theme.Cobalt, Padding = new Padding(18, 14, 18, 14) };
         var driverStack = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
 
-        driverStack.Controls.Add(new Label { Text = "NIC Driver & Hardware Optimization", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true });
+        driverStack.Controls.Add(new Label { Text = "NIC Driver & Hardware Optimization", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true, UseMnemonic = false });
         // "Detecting..." is only placeholder text. Other code must update it through
         // driverSubKeyLabel once the adapter is known.
         driverSubKeyLabel = new Label { Text = "Selected Adapter Driver: Detecting...", Font = Theme.SmallFont, ForeColor = Theme.Muted, AutoSize = true, Margin = new Padding(0, 2, 0, 10) };
         driverStack.Controls.Add(driverSubKeyLabel);
 
         var powerControl = new Panel { Width = 960, Height = 64, BackColor = Color.FromArgb(240, 246, 252), Padding = new Padding(12, 8, 12, 8), Margin = new Padding(0, 0, 0, 10) };
-        var powerTitle = new Label { Text = "Disable Power Throttling & Green Ethernet", Font = Theme.BodyBoldFont, ForeColor = Theme.Navy, Location = new Point(12, 8), AutoSize = true };
+        var powerTitle = new Label { Text = "Disable Power Throttling & Green Ethernet", Font = Theme.BodyBoldFont, ForeColor = Theme.Navy, Location = new Point(12, 8), AutoSize = true, UseMnemonic = false };
         var powerDesc = new Label { Text = "Disables supported Ethernet energy-saving properties; latency and power effects depend on hardware.", Font = Theme.SmallFont, ForeColor = Theme.Muted, Location = new Point(12, 30), AutoSize = true };
         var powerBtn = Theme.CreateButton("Disable Throttling", Theme.Turquoise, Color.White, false, 32);
         powerBtn.Location = new Point(780, 14);
@@ -267,7 +267,7 @@ public sealed partial class MainForm
         foreach (var tweak in Catalog.DriverTweaks)
         {
             var row = new Panel { Width = 960, Height = 58, Margin = new Padding(0, 2, 0, 4) };
-            var label = new Label { Text = tweak.DisplayName, Font = Theme.BodyBoldFont, ForeColor = Theme.Navy, Location = new Point(0, 2), AutoSize = true };
+            var label = new Label { Text = tweak.DisplayName, Font = Theme.BodyBoldFont, ForeColor = Theme.Navy, Location = new Point(0, 2), AutoSize = true, UseMnemonic = false };
             var combo = new ComboBox { Width = 280, DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.BodyFont, Location = new Point(0, 24) };
             foreach (var opt in tweak.Options) combo.Items.Add(opt);
             // A tweak with no options leaves its combo without a selection. Code that reads these

@@ -226,7 +226,7 @@ public sealed partial class MainForm : Form
         middleTable.Controls.Add(leftCol, 0, 0);
 
         var rightCol = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true };
-        rightCol.Controls.Add(new Label { Text = "Advanced Parameters & MTU", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true, Margin = new Padding(0, 0, 0, 8) });
+        rightCol.Controls.Add(new Label { Text = "Advanced Parameters & MTU", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true, UseMnemonic = false, Margin = new Padding(0, 0, 0, 8) });
 
         var advancedKeys = new[] { "InitialRto", "MinRto", "MaxSynRetransmissions", "NonSackRttResiliency", "EnableDCA", "DisableTaskOffload", "EnablePMTUDiscovery", "EnablePMTUBHDetect", "DisableUserTOSSetting", "DefaultTOSValue", "NonBestEffortLimit", "DoNotUseNLA" };
         foreach (var key in advancedKeys)

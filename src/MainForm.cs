@@ -237,6 +237,7 @@ namespace FennoRio.TcpTweaker
                 ForeColor = Theme.SubtitleText,
                 Font = Theme.HeaderSubtitleFont,
                 BackColor = Color.Transparent,
+                UseMnemonic = false,
                 Margin = new Padding(2, 2, 0, 0)
             };
             brandPanel.Controls.AddRange(new Control[] { titleLabel, subtitleLabel });

@@ -81,6 +81,7 @@ public sealed class SplashScreenForm : Form
             Font = new Font("Segoe UI", 11F),
             ForeColor = Theme.SubtitleText,
             AutoSize = true,
+            UseMnemonic = false,
             Location = new Point(30, 114)
         };
 

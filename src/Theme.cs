@@ -122,6 +122,7 @@ public static class Theme
             Cursor = Cursors.Hand,
             Margin = new Padding(3),
             Padding = new Padding(12, 4, 12, 4),
+            UseMnemonic = false,
             UseVisualStyleBackColor = false
         };
         
