@@ -32,7 +32,9 @@ public static class CommandRunner
         deadline.CancelAfter(timeoutMs);
         try
         {
-            await process.WaitForExitAsync(deadline.Token).ConfigureAwait(false);
+            // The wait starts on the thread pool: its inner awaits would otherwise resume on the
+            // caller's WinForms context, which a caller blocked on this task never runs.
+            await Task.Run(() => process.WaitForExitAsync(deadline.Token)).ConfigureAwait(false);
             await Task.WhenAll(output, error).WaitAsync(deadline.Token).ConfigureAwait(false);
             return new CommandResult(process.ExitCode, await output, await error, false);
         }
