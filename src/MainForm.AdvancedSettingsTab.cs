@@ -455,7 +455,7 @@ public sealed partial class MainForm
             var lblSubtitle = new Label
             {
                 Text = !string.IsNullOrWhiteSpace(item.Subtitle) ? item.Subtitle : item.Key,
-                Font = new Font("Segoe UI", 8.5f, FontStyle.Regular, GraphicsUnit.Point),
+                Font = Theme.SmallFont,
                 ForeColor = Theme.Muted,
                 AutoSize = true,
                 Margin = Padding.Empty
@@ -608,7 +608,7 @@ public sealed partial class MainForm
                     var targetValue = optimal ? item.OptimalValue : item.DefaultValue;
                     if (advancedControlCombos.TryGetValue(item.Key, out var combo))
                     {
-                        SelectMatchingOrFirst(combo, targetValue);
+                        SelectMatchingOrAppend(combo, targetValue);
                     }
 
                     var currentValue = GetCurrentValue(item.Key);

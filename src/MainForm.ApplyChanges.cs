@@ -76,7 +76,7 @@ namespace FennoRio.TcpTweaker
                 // The loop runs on a thread-pool thread and must not touch controls. Everything it
                 // needs from the UI (snapshot, skipAdapters, plannedChanges) is captured above,
                 // before the form is disabled.
-                var applyResults = await Task.Run(() =>
+                var (appliedCountFinal, errorMessagesFinal, appliedKeysFinal) = await Task.Run(() =>
                 {
                     // The journal is opened and disposed inside the worker, so it covers exactly
                     // the writes made during this loop.
@@ -110,9 +110,9 @@ namespace FennoRio.TcpTweaker
                                 if (change.NewValue.Contains("Default", StringComparison.OrdinalIgnoreCase))
                                 {
                                     NetworkService.DeleteRegistryValue(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "TcpWindowSize");
-                                    var (ok0, msg0) = NetworkService.DeleteRegistryValue(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "GlobalMaxTcpWindowSize");
-                                    success = ok0;
-                                    message = msg0;
+                                    var (ok, msg) = NetworkService.DeleteRegistryValue(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "GlobalMaxTcpWindowSize");
+                                    success = ok;
+                                    message = msg;
                                     if (!skipAdapters)
                                     {
                                         foreach (var adapter in PendingScope.Resolve(change, adapters))
@@ -130,9 +130,9 @@ namespace FennoRio.TcpTweaker
                                     if (size < 0) size = 65535;
                                     if (size > 1073741823) size = 1073741823;
                                     NetworkService.WriteRegistryDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "TcpWindowSize", size);
-                                    var (ok1, msg1) = NetworkService.WriteRegistryDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "GlobalMaxTcpWindowSize", size);
-                                    success = ok1;
-                                    message = msg1;
+                                    var (ok, msg) = NetworkService.WriteRegistryDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "GlobalMaxTcpWindowSize", size);
+                                    success = ok;
+                                    message = msg;
                                     if (!skipAdapters)
                                     {
                                         foreach (var adapter in PendingScope.Resolve(change, adapters))
@@ -192,14 +192,14 @@ namespace FennoRio.TcpTweaker
                                 // Any value containing "Disabled" or "ffffffff" maps to -1, which
                                 // is stored as the DWORD 0xFFFFFFFF. An unparsable value also
                                 // falls back to -1.
-                                int idx = change.NewValue.Contains("Disabled", StringComparison.OrdinalIgnoreCase) || change.NewValue.Contains("ffffffff", StringComparison.OrdinalIgnoreCase) ? -1 : ExtractFirstInt(change.NewValue, -1);
-                                var (ok, msg) = NetworkService.WriteRegistryDword(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex", idx);
+                                int throttlingIndex = change.NewValue.Contains("Disabled", StringComparison.OrdinalIgnoreCase) || change.NewValue.Contains("ffffffff", StringComparison.OrdinalIgnoreCase) ? -1 : ExtractFirstInt(change.NewValue, -1);
+                                var (ok, msg) = NetworkService.WriteRegistryDword(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex", throttlingIndex);
                                 success = ok; message = msg;
                             }
                             else if (change.Key.Equals("SystemResponsiveness", StringComparison.OrdinalIgnoreCase))
                             {
-                                int res = ExtractFirstInt(change.NewValue, 20);
-                                var (ok, msg) = NetworkService.WriteRegistryDword(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness", res);
+                                int responsiveness = ExtractFirstInt(change.NewValue, 20);
+                                var (ok, msg) = NetworkService.WriteRegistryDword(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness", responsiveness);
                                 success = ok; message = msg;
                             }
                             else if (change.Key.Equals("MaxUserPort", StringComparison.OrdinalIgnoreCase))
@@ -278,8 +278,8 @@ namespace FennoRio.TcpTweaker
                                 }
                                 else
                                 {
-                                    int nb = ExtractFirstInt(change.NewValue, 0);
-                                    var (ok, msg) = NetworkService.WriteRegistryDword(@"SOFTWARE\Policies\Microsoft\Windows\Psched", "NonBestEffortLimit", nb);
+                                    int nonBestEffortLimit = ExtractFirstInt(change.NewValue, 0);
+                                    var (ok, msg) = NetworkService.WriteRegistryDword(@"SOFTWARE\Policies\Microsoft\Windows\Psched", "NonBestEffortLimit", nonBestEffortLimit);
                                     success = ok; message = msg;
                                 }
                             }
@@ -394,8 +394,8 @@ namespace FennoRio.TcpTweaker
                             }
                             else if (change.Key.Equals("EnablePMTUBHDetect", StringComparison.OrdinalIgnoreCase))
                             {
-                                int mtu = change.NewValue.StartsWith("1", StringComparison.OrdinalIgnoreCase) || change.NewValue.Contains("Enabled", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
-                                var (ok, msg) = NetworkService.WriteRegistryDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "EnablePMTUBHDetect", mtu);
+                                int blackHoleDetect = change.NewValue.StartsWith("1", StringComparison.OrdinalIgnoreCase) || change.NewValue.Contains("Enabled", StringComparison.OrdinalIgnoreCase) ? 1 : 0;
+                                var (ok, msg) = NetworkService.WriteRegistryDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "EnablePMTUBHDetect", blackHoleDetect);
                                 success = ok; message = msg;
                             }
                             else if (change.Key.Equals("DisableUserTOSSetting", StringComparison.OrdinalIgnoreCase))
@@ -406,8 +406,8 @@ namespace FennoRio.TcpTweaker
                             }
                             else if (change.Key.Equals("DefaultTOSValue", StringComparison.OrdinalIgnoreCase))
                             {
-                                int td = ExtractFirstInt(change.NewValue, 0);
-                                var (ok, msg) = NetworkService.WriteRegistryDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "DefaultTOSValue", td);
+                                int tosValue = ExtractFirstInt(change.NewValue, 0);
+                                var (ok, msg) = NetworkService.WriteRegistryDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "DefaultTOSValue", tosValue);
                                 success = ok; message = msg;
                             }
                             else if (change.Key.Equals("DefaultTTL", StringComparison.OrdinalIgnoreCase))
@@ -541,9 +541,6 @@ namespace FennoRio.TcpTweaker
                 // The form is re-enabled before the UI refresh, and the finally block enables it
                 // again in case an exception skipped this line.
                 Enabled = true;
-                int appliedCountFinal = applyResults.Item1;
-                var errorMessagesFinal = applyResults.Item2;
-                var appliedKeysFinal = applyResults.Item3;
 
                 // Only keys that were applied are removed, so failed items stay visible in the
                 // pending list.

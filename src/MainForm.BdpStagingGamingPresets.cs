@@ -18,7 +18,7 @@ namespace FennoRio.TcpTweaker
         /// Stages the AutoTuningLevel choice derived from the BDP fields. Running it again
         /// overwrites the same pending key instead of adding a duplicate.
         /// </summary>
-        private void StageBdpRecommendation()
+        private void StageBdpAutoTuningRecommendation()
         {
             if (bdpSpeedBox == null || bdpLatencyBox == null) return;
 
@@ -79,7 +79,7 @@ namespace FennoRio.TcpTweaker
             // either way, so the registry write does not depend on the UI control.
             if (tcpControlCombos.TryGetValue("AutoTuningLevel", out ComboBox tuningCombo))
             {
-                SelectMatchingOrFirst(tuningCombo, targetTuningVal);
+                SelectMatchingOrAppend(tuningCombo, targetTuningVal);
             }
 
             // The current registry value is captured here as the "before" side of the change, at
@@ -97,7 +97,7 @@ namespace FennoRio.TcpTweaker
         }
 
         /// <summary>
-        /// Same input parsing and BDP math as StageBdpRecommendation, but it stages a receive
+        /// Same input parsing and BDP math as StageBdpAutoTuningRecommendation, but it stages a receive
         /// window size. Both methods must stay in step if the unit handling changes.
         /// </summary>
         private void StageBdpRwinRecommendation()
@@ -157,7 +157,7 @@ namespace FennoRio.TcpTweaker
         private void StageAllBdpRecommendations()
         {
             StageBdpRwinRecommendation();
-            StageBdpRecommendation();
+            StageBdpAutoTuningRecommendation();
             statusLabel.Text = $"All BDP recommendations staged ({pendingChanges.Count} pending). Click 'Apply Changes' to write.";
         }
 
@@ -217,10 +217,8 @@ namespace FennoRio.TcpTweaker
                         ("www.cloudflare.com", 443)
                     };
 
-                    foreach (var target in tcpTargets)
+                    foreach (var (host, port) in tcpTargets)
                     {
-                        string host = target.Host;
-                        int port = target.Port;
                         try
                         {
                             using var tcp = new System.Net.Sockets.TcpClient();
@@ -366,10 +364,10 @@ namespace FennoRio.TcpTweaker
             {
                 // Keys are matched case-insensitively. A key missing from the catalog is skipped
                 // without notice, so renaming a catalog entry removes its row here.
-                var enhSetting = Catalog.GlobalSettings.FirstOrDefault(s => s.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
-                if (enhSetting != null)
+                var setting = Catalog.GlobalSettings.FirstOrDefault(s => s.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
+                if (setting != null)
                 {
-                    gamingFlow.Controls.Add(BuildSettingRow(enhSetting, gamingControlCombos, OnGamingSettingHover));
+                    gamingFlow.Controls.Add(BuildSettingRow(setting, gamingControlCombos, OnGamingSettingHover));
                 }
             }
 

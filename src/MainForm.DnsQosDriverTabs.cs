@@ -251,11 +251,11 @@ public sealed partial class MainForm
 
         driverStack.Controls.Add(new Label { Text = "NIC Driver & Hardware Optimization", Font = Theme.CardTitleFont, ForeColor = Theme.Navy, AutoSize = true, UseMnemonic = false });
         // "Detecting..." is only placeholder text. Other code must update it through
-        // driverSubKeyLabel once the adapter is known.
-        driverSubKeyLabel = new Label { Text = "Selected Adapter Driver: Detecting...", Font = Theme.SmallFont, ForeColor = Theme.Muted, AutoSize = true, Margin = new Padding(0, 2, 0, 10) };
-        driverStack.Controls.Add(driverSubKeyLabel);
+        // driverAdapterLabel once the adapter is known.
+        driverAdapterLabel = new Label { Text = "Selected Adapter Driver: Detecting...", Font = Theme.SmallFont, ForeColor = Theme.Muted, AutoSize = true, Margin = new Padding(0, 2, 0, 10) };
+        driverStack.Controls.Add(driverAdapterLabel);
 
-        var powerControl = new Panel { Width = 960, Height = 64, BackColor = Color.FromArgb(240, 246, 252), Padding = new Padding(12, 8, 12, 8), Margin = new Padding(0, 0, 0, 10) };
+        var powerControl = new Panel { Width = 960, Height = 64, BackColor = Theme.NoticeBackground, Padding = new Padding(12, 8, 12, 8), Margin = new Padding(0, 0, 0, 10) };
         var powerTitle = new Label { Text = "Disable Power Throttling & Green Ethernet", Font = Theme.BodyBoldFont, ForeColor = Theme.Navy, Location = new Point(12, 8), AutoSize = true, UseMnemonic = false };
         var powerDesc = new Label { Text = "Disables supported Ethernet energy-saving properties; latency and power effects depend on hardware.", Font = Theme.SmallFont, ForeColor = Theme.Muted, Location = new Point(12, 30), AutoSize = true };
         var powerBtn = Theme.CreateButton("Disable Throttling", Theme.Turquoise, Color.White, false, 32);

@@ -72,14 +72,14 @@ public sealed partial class MainForm : Form
         if (!ok) { wifiGrid.Rows.Clear(); wifiScanStatusLabel.Text = "WLAN inspection unavailable or cancelled; see status for details."; }
     }
 
-    private async void ToggleWifiBackgroundScan()
+    private async void ToggleWlanAutoconfig()
     {
         // isUpdatingUi is set while the checkbox is set programmatically, so this returns early
         // instead of treating a refresh as a user toggle.
         if (isUpdatingUi || selectedAdapter == null || !wifiAutoconfig.HasValue) return;
         // The checkbox is checked when autoconfiguration is off, so "disable" is its checked state
         // and the value passed to Wifi is its negation.
-        bool disable = wifiScanCheckBox.Checked;
+        bool disable = disableWlanAutoconnectCheckBox.Checked;
         if (!isAdministrator)
         { UpdateWifiState(); return; }
         if (disable && MessageBox.Show(this, "Disabling WLAN autoconfiguration prevents automatic wireless connections. Continue?", "WLAN automatic connection", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes)
@@ -295,7 +295,7 @@ public sealed partial class MainForm : Form
         {
             var notices = new List<string>();
             T Capture<T>(Func<T> read, T fallback, string feature)
-            { var value = CommandRunner.InspectionCancellation.Value; value.ThrowIfCancellationRequested(); try { return read(); } catch (Exception exception) when (exception is not OperationCanceledException) { notices.Add($"{feature}: {exception.Message}"); return fallback; } }
+            { CommandRunner.InspectionCancellation.Value.ThrowIfCancellationRequested(); try { return read(); } catch (Exception exception) when (exception is not OperationCanceledException) { notices.Add($"{feature}: {exception.Message}"); return fallback; } }
             var discoveredAdapters = NetworkService.GetNetworkAdapters();
             var selected = discoveredAdapters.FirstOrDefault(a => a.Id == selectedId) ?? discoveredAdapters.FirstOrDefault();
             var tcp = NetworkService.ReadCurrentTcpGlobalSettings();
@@ -335,7 +335,7 @@ public sealed partial class MainForm : Form
     }
 
     private void SetInspectionStatus(string text)
-    { statusLabel.ToolTipText = text; string t = string.Join(" ", text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)); statusLabel.Text = t.Length > 180 ? t[..177] + "…" : t; }
+    { statusLabel.ToolTipText = text; string singleLine = string.Join(" ", text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)); statusLabel.Text = singleLine.Length > 180 ? singleLine[..177] + "…" : singleLine; }
 
     private PendingChange CreatePendingChange(string key, string category, string name, string target, string current, string value) =>
         PendingScope.Capture(new PendingChange(key, category, name, target, current, value), adapters, selectedAdapter, dontModifyAdaptersCheck.Checked, modifyAllAdaptersCheck.Checked);
@@ -355,10 +355,10 @@ public sealed partial class MainForm : Form
         isUpdatingUi = true;
         try
         {
-            wifiScanCheckBox.Enabled = wifiAutoconfig.HasValue && isAdministrator;
+            disableWlanAutoconnectCheckBox.Enabled = wifiAutoconfig.HasValue && isAdministrator;
             // A null state shows as unchecked and the checkbox is disabled.
-            wifiScanCheckBox.Checked = wifiAutoconfig == false;
-            wifiScanCheckBox.Text = wifiAutoconfig.HasValue ? "Disable WLAN automatic connection (currently " + (wifiAutoconfig.Value ? "enabled" : "disabled") + ")" : "WLAN automatic connection unavailable for this adapter";
+            disableWlanAutoconnectCheckBox.Checked = wifiAutoconfig == false;
+            disableWlanAutoconnectCheckBox.Text = wifiAutoconfig.HasValue ? "Disable WLAN automatic connection (currently " + (wifiAutoconfig.Value ? "enabled" : "disabled") + ")" : "WLAN automatic connection unavailable for this adapter";
         }
         finally
         {

@@ -60,10 +60,10 @@ public sealed partial class MainForm : Form
             string rwinVal = step.Value != 0 ? step.Value.ToString() : "Default (Auto)";
             StageSingleSetting("TcpWindowSize", rwinVal, "TCP Receive Window (RWIN)");
             // Echo the staged value into the TCP tab's TcpWindowSize combo so the dropdown and the
-            // slider show the same choice; SelectMatchingOrFirst falls back to the first entry
+            // slider show the same choice; SelectMatchingOrAppend appends the value
             // when no item matches.
             if (tcpControlCombos.TryGetValue("TcpWindowSize", out var combo))
-                SelectMatchingOrFirst(combo, rwinVal);
+                SelectMatchingOrAppend(combo, rwinVal);
 
             // Dynamically suggest matching Advanced Algorithm/AutoTuning tier
             string suggestedTier = step.Value switch
@@ -74,7 +74,7 @@ public sealed partial class MainForm : Form
                 _ => "experimental"
             };
             if (tcpControlCombos.TryGetValue("AutoTuningLevel", out var tierCombo))
-                SelectMatchingOrFirst(tierCombo, suggestedTier);
+                SelectMatchingOrAppend(tierCombo, suggestedTier);
         }
     }
 
@@ -119,7 +119,7 @@ public sealed partial class MainForm : Form
             string rwinVal = step.Value != 0 ? step.Value.ToString() : "Default (Auto)";
             StageSingleSetting("TcpWindowSize", rwinVal, "TCP Receive Window (RWIN)");
             if (tcpControlCombos.TryGetValue("TcpWindowSize", out var combo))
-                SelectMatchingOrFirst(combo, rwinVal);
+                SelectMatchingOrAppend(combo, rwinVal);
 
             // Dynamically suggest matching Advanced Algorithm/AutoTuning tier
             string suggestedTier = step.Value switch
@@ -247,13 +247,13 @@ public sealed partial class MainForm : Form
         foreach (var (key, valueStr) in preset.Tweaks)
         {
             if (tcpControlCombos.TryGetValue(key, out var combo))
-                SelectMatchingOrFirst(combo, valueStr);
+                SelectMatchingOrAppend(combo, valueStr);
 
             if (advancedControlCombos.TryGetValue(key, out var advCombo))
-                SelectMatchingOrFirst(advCombo, valueStr);
+                SelectMatchingOrAppend(advCombo, valueStr);
 
             if (gamingControlCombos.TryGetValue(key, out var gameCombo))
-                SelectMatchingOrFirst(gameCombo, valueStr);
+                SelectMatchingOrAppend(gameCombo, valueStr);
 
             var def = Catalog.GlobalSettings.FirstOrDefault(s => s.Key.Equals(key, StringComparison.OrdinalIgnoreCase))
                       ?? Catalog.AdapterSettings.FirstOrDefault(s => s.Key.Equals(key, StringComparison.OrdinalIgnoreCase));

@@ -10,10 +10,10 @@ namespace FennoRio.TcpTweaker
     public sealed partial class MainForm
     {
         /// <summary>
-        /// Builds one labelled combo row for a setting and registers the combo in dict under
+        /// Builds one labelled combo row for a setting and registers the combo in combos under
         /// def.Key; a second row with the same key replaces the earlier entry.
         /// </summary>
-        private Control BuildSettingRow(SettingDefinition def, Dictionary<string, ComboBox> dict, Action<SettingDefinition>? onHover = null)
+        private Control BuildSettingRow(SettingDefinition def, Dictionary<string, ComboBox> combos, Action<SettingDefinition>? onHover = null)
         {
             var panel = new Panel { Width = 560, Height = 62, Margin = new Padding(0, 2, 0, 4) };
 
@@ -41,7 +41,7 @@ namespace FennoRio.TcpTweaker
 
             // The indexer overwrites rather than throws on a duplicate key, so the last row built
             // wins.
-            dict[def.Key] = combo;
+            combos[def.Key] = combo;
 
             combo.SelectedIndexChanged += (_, _) =>
             {
@@ -135,28 +135,19 @@ namespace FennoRio.TcpTweaker
             isUpdatingUi = true;
             try
             {
-                foreach (var kvp in tcpControlCombos)
+                foreach (var (key, combo) in tcpControlCombos)
                 {
-                    var key = kvp.Key;
-                    var combo = kvp.Value;
-                    var curr = GetCurrentValue(key);
-                    SelectMatchingOrFirst(combo, curr);
+                    SelectMatchingOrAppend(combo, GetCurrentValue(key));
                 }
 
-                foreach (var kvp in advancedControlCombos)
+                foreach (var (key, combo) in advancedControlCombos)
                 {
-                    var key = kvp.Key;
-                    var combo = kvp.Value;
-                    var curr = GetCurrentValue(key);
-                    SelectMatchingOrFirst(combo, curr);
+                    SelectMatchingOrAppend(combo, GetCurrentValue(key));
                 }
 
-                foreach (var kvp in gamingControlCombos)
+                foreach (var (key, combo) in gamingControlCombos)
                 {
-                    var key = kvp.Key;
-                    var combo = kvp.Value;
-                    var curr = GetCurrentValue(key);
-                    SelectMatchingOrFirst(combo, curr);
+                    SelectMatchingOrAppend(combo, GetCurrentValue(key));
                 }
 
                 if (advRadioCurrent != null) advRadioCurrent.Checked = true;
@@ -201,41 +192,41 @@ namespace FennoRio.TcpTweaker
 
             // Special key alias fallbacks
             if (key.Equals("HostPriority", StringComparison.OrdinalIgnoreCase) &&
-                currentTcpSettings.TryGetValue("HostsPriority", out var hp1))
-                return hp1;
+                currentTcpSettings.TryGetValue("HostsPriority", out var hostsPriority))
+                return hostsPriority;
 
             if (key.Equals("HostsPriority", StringComparison.OrdinalIgnoreCase) &&
-                currentTcpSettings.TryGetValue("HostPriority", out var hp2))
-                return hp2;
+                currentTcpSettings.TryGetValue("HostPriority", out var hostPriority))
+                return hostPriority;
 
             if (key.Equals("Size", StringComparison.OrdinalIgnoreCase) &&
-                currentTcpSettings.TryGetValue("LanmanServerSize", out var sz1))
-                return sz1;
+                currentTcpSettings.TryGetValue("LanmanServerSize", out var lanmanServerSize))
+                return lanmanServerSize;
 
             if (key.Equals("LanmanServerSize", StringComparison.OrdinalIgnoreCase) &&
-                currentTcpSettings.TryGetValue("Size", out var sz2))
-                return sz2;
+                currentTcpSettings.TryGetValue("Size", out var size))
+                return size;
 
             // Live netsh labels
-            string remoteName;
+            string netshLabel;
             // Maps internal keys to the labels netsh prints, since currentTcpSettings may be keyed
             // by those labels.
             switch (key)
             {
-                case "AutoTuningLevel": remoteName = "Receive Window Auto-Tuning Level"; break;
-                case "CongestionProvider": remoteName = "Add-On Congestion Control Provider"; break;
-                case "ReceiveSideScaling": remoteName = "Receive-Side Scaling State"; break;
-                case "ReceiveSegmentCoalescing": remoteName = "Receive Segment Coalescing State"; break;
-                case "EcnCapability": remoteName = "ECN Capability"; break;
-                case "Timestamps": remoteName = "RFC 1323 Timestamps"; break;
-                case "InitialRto": remoteName = "Initial RTO"; break;
-                case "MaxSynRetransmissions": remoteName = "Max SYN Retransmissions"; break;
-                case "NonSackRttResiliency": remoteName = "Non Sack Rtt Resiliency"; break;
-                default: remoteName = key; break;
+                case "AutoTuningLevel": netshLabel = "Receive Window Auto-Tuning Level"; break;
+                case "CongestionProvider": netshLabel = "Add-On Congestion Control Provider"; break;
+                case "ReceiveSideScaling": netshLabel = "Receive-Side Scaling State"; break;
+                case "ReceiveSegmentCoalescing": netshLabel = "Receive Segment Coalescing State"; break;
+                case "EcnCapability": netshLabel = "ECN Capability"; break;
+                case "Timestamps": netshLabel = "RFC 1323 Timestamps"; break;
+                case "InitialRto": netshLabel = "Initial RTO"; break;
+                case "MaxSynRetransmissions": netshLabel = "Max SYN Retransmissions"; break;
+                case "NonSackRttResiliency": netshLabel = "Non Sack Rtt Resiliency"; break;
+                default: netshLabel = key; break;
             }
 
-            if (currentTcpSettings.TryGetValue(remoteName, out var remoteVal))
-                return remoteVal;
+            if (currentTcpSettings.TryGetValue(netshLabel, out var netshValue))
+                return netshValue;
 
             return "";
         }
@@ -244,7 +235,7 @@ namespace FennoRio.TcpTweaker
         /// Matches on ChoiceToken, so variants that share a token select the same item; with no
         /// match the target is appended and selected, growing the item list.
         /// </summary>
-        private static void SelectMatchingOrFirst(ComboBox combo, string target)
+        private static void SelectMatchingOrAppend(ComboBox combo, string target)
         {
             // Blank values show as "Unavailable" rather than leaving nothing selected.
             if (string.IsNullOrWhiteSpace(target))
@@ -353,54 +344,54 @@ namespace FennoRio.TcpTweaker
                 var windowSize = val <= 2 ? "65535 (64 KB)" : "Default (Auto)";
 
                 if (tcpControlCombos.TryGetValue("AutoTuningLevel", out var cbAuto))
-                    SelectMatchingOrFirst(cbAuto, autoTune);
+                    SelectMatchingOrAppend(cbAuto, autoTune);
 
                 if (tcpControlCombos.TryGetValue("CongestionProvider", out var cbCong))
-                    SelectMatchingOrFirst(cbCong, congestion);
+                    SelectMatchingOrAppend(cbCong, congestion);
 
                 if (tcpControlCombos.TryGetValue("TcpWindowSize", out var cbWnd))
-                    SelectMatchingOrFirst(cbWnd, windowSize);
+                    SelectMatchingOrAppend(cbWnd, windowSize);
 
                 // Force features to optimal states
                 if (tcpControlCombos.TryGetValue("ScalingHeuristics", out var cbSh))
-                    SelectMatchingOrFirst(cbSh, "disabled");
+                    SelectMatchingOrAppend(cbSh, "disabled");
 
                 if (tcpControlCombos.TryGetValue("ReceiveSideScaling", out var cbRss))
-                    SelectMatchingOrFirst(cbRss, "enabled");
+                    SelectMatchingOrAppend(cbRss, "enabled");
 
                 if (tcpControlCombos.TryGetValue("ReceiveSegmentCoalescing", out var cbRsc))
-                    SelectMatchingOrFirst(cbRsc, "enabled");
+                    SelectMatchingOrAppend(cbRsc, "enabled");
 
                 if (tcpControlCombos.TryGetValue("DefaultTTL", out var cbTtl))
-                    SelectMatchingOrFirst(cbTtl, "64");
+                    SelectMatchingOrAppend(cbTtl, "64");
 
                 if (tcpControlCombos.TryGetValue("EcnCapability", out var cbEcn))
-                    SelectMatchingOrFirst(cbEcn, "enabled");
+                    SelectMatchingOrAppend(cbEcn, "enabled");
 
                 if (tcpControlCombos.TryGetValue("ChecksumOffload", out var cbChk))
-                    SelectMatchingOrFirst(cbChk, "enabled");
+                    SelectMatchingOrAppend(cbChk, "enabled");
 
                 if (tcpControlCombos.TryGetValue("LargeSendOffload", out var cbLso))
-                    SelectMatchingOrFirst(cbLso, "enabled");
+                    SelectMatchingOrAppend(cbLso, "enabled");
 
                 if (tcpControlCombos.TryGetValue("Timestamps", out var cbTs))
-                    SelectMatchingOrFirst(cbTs, "disabled");
+                    SelectMatchingOrAppend(cbTs, "disabled");
 
                 if (tcpControlCombos.TryGetValue("InitialRto", out var cbRtoInit))
-                    SelectMatchingOrFirst(cbRtoInit, "2000");
+                    SelectMatchingOrAppend(cbRtoInit, "2000");
 
                 if (tcpControlCombos.TryGetValue("MinRto", out var cbRtoMin))
-                    SelectMatchingOrFirst(cbRtoMin, "300");
+                    SelectMatchingOrAppend(cbRtoMin, "300");
 
                 if (tcpControlCombos.TryGetValue("NonSackRttResiliency", out var cbNsr))
-                    SelectMatchingOrFirst(cbNsr, "disabled");
+                    SelectMatchingOrAppend(cbNsr, "disabled");
 
                 if (tcpControlCombos.TryGetValue("MaxSynRetransmissions", out var cbSyn))
-                    SelectMatchingOrFirst(cbSyn, "2");
+                    SelectMatchingOrAppend(cbSyn, "2");
 
                 // DCA is enabled only for 6 and above, matching the gigabit threshold.
                 if (tcpControlCombos.TryGetValue("EnableDCA", out var cbDca))
-                    SelectMatchingOrFirst(cbDca, val >= 6 ? "enabled" : "disabled");
+                    SelectMatchingOrAppend(cbDca, val >= 6 ? "enabled" : "disabled");
             }
             finally
             {
@@ -475,11 +466,11 @@ namespace FennoRio.TcpTweaker
                 if (radioCustom != null) radioCustom.Checked = true;
                 if (advRadioCustom != null) advRadioCustom.Checked = true;
 
-                var tag = bytes <= 0 ? "Default (Auto)" : bytes.ToString();
-                StageSingleSetting("TcpWindowSize", tag, "TCP Receive Window (RWIN)");
+                var rwinVal = bytes <= 0 ? "Default (Auto)" : bytes.ToString();
+                StageSingleSetting("TcpWindowSize", rwinVal, "TCP Receive Window (RWIN)");
 
                 if (tcpControlCombos.TryGetValue("TcpWindowSize", out var cb))
-                    SelectMatchingOrFirst(cb, tag);
+                    SelectMatchingOrAppend(cb, rwinVal);
 
                 // At most 65535 gives restricted, up to 16 MB gives normal, and larger values give
                 // experimental, e.g. 33554432 gives experimental.
@@ -492,7 +483,7 @@ namespace FennoRio.TcpTweaker
                 };
 
                 if (tcpControlCombos.TryGetValue("AutoTuningLevel", out var cbTune))
-                    SelectMatchingOrFirst(cbTune, targetAutoTune);
+                    SelectMatchingOrAppend(cbTune, targetAutoTune);
             }
         }
 

@@ -264,7 +264,7 @@ public sealed partial class MainForm : Form
 
         var stageActionPanel = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, Margin = new Padding(0, 4, 0, 6) };
         var stageAutoTuningBtn = Theme.CreateButton("Stage Recommended Auto-Tuning", Theme.Orange, Color.White, false, 30);
-        stageAutoTuningBtn.Click += (_, _) => StageBdpRecommendation();
+        stageAutoTuningBtn.Click += (_, _) => StageBdpAutoTuningRecommendation();
 
         var stageRwinBtn = Theme.CreateButton("Stage Recommended RWIN Buffer", Theme.Cobalt, Color.White, false, 30);
         stageRwinBtn.Click += (_, _) => StageBdpRwinRecommendation();
@@ -285,12 +285,8 @@ public sealed partial class MainForm : Form
             ("64 MB", 67108864),
             ("Max (1 GB)", 1073741823)
         ];
-        foreach (var preset in rwinPresets)
+        foreach (var (label, bytes) in rwinPresets)
         {
-            // These values are copied into locals so that each click handler captures the values
-            // for its own preset.
-            var label = preset.Label;
-            var bytes = preset.Bytes;
             var btn = Theme.CreateButton(label, Theme.Surface, Theme.Cobalt, outline: true, height: 26);
             btn.Padding = new Padding(6, 2, 6, 2);
             btn.Margin = new Padding(2, 2, 2, 2);

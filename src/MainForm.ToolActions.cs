@@ -410,15 +410,15 @@ public sealed partial class MainForm
 
         // The DNS text is trimmed and copied into locals before the background call, so later
         // edits in the text boxes do not affect a change already started.
-        var pDns = primaryDnsBox.Text.Trim();
-        var sDns = secondaryDnsBox.Text.Trim();
+        var primaryDns = primaryDnsBox.Text.Trim();
+        var secondaryDns = secondaryDnsBox.Text.Trim();
 
         UseWaitCursor = true;
         // Relies on the null check above; selectedAdapter is read again inside the lambda and in
         // the audit line after the await.
-        var (success, result) = await RunUiOperationAsync(() => NetworkService.SetAdapterDns(selectedAdapter.Name, pDns, sDns));
+        var (success, result) = await RunUiOperationAsync(() => NetworkService.SetAdapterDns(selectedAdapter.Name, primaryDns, secondaryDns));
         UseWaitCursor = false;
-        BackupService.LogAudit($"DNS change on {selectedAdapter.Name}: {pDns} / {sDns} - {result}");
+        BackupService.LogAudit($"DNS change on {selectedAdapter.Name}: {primaryDns} / {secondaryDns} - {result}");
         RefreshAllData();
         MessageBox.Show(this, result, success ? "DNS Updated" : "DNS Update Notice", MessageBoxButtons.OK, success ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
     }
@@ -491,32 +491,31 @@ public sealed partial class MainForm
     private async void RemoveSelectedQos()
     {
         if (qosActiveListBox.SelectedItem is null) return;
-        var gameName = qosActiveListBox.SelectedItem.ToString() ?? "";
+        var policyName = qosActiveListBox.SelectedItem.ToString() ?? "";
         // Only application-owned policy names are sent for removal; the "none configured" and
         // "QoS unavailable" rows are placeholders.
-        if (string.IsNullOrWhiteSpace(gameName) || !gameName.StartsWith("FennoRio-", StringComparison.Ordinal)) return;
+        if (string.IsNullOrWhiteSpace(policyName) || !policyName.StartsWith("FennoRio-", StringComparison.Ordinal)) return;
         if (!isAdministrator)
         {
             MessageBox.Show(this, "Administrator privileges are required to remove QoS policies.", "Elevation Required", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
 
-        var (_, result) = await RunUiOperationAsync(() => NetworkService.RemoveGameQosPolicy(gameName));
+        var (_, result) = await RunUiOperationAsync(() => NetworkService.RemoveGameQosPolicy(policyName));
         RefreshActiveQosPolicies();
         MessageBox.Show(this, result, "Remove QoS Policy", MessageBoxButtons.OK, MessageBoxIcon.Information);
     }
 
     private void UpdateDriverTabInfo()
     {
-        driverSubKeyLabel.Text = selectedAdapter is null
+        driverAdapterLabel.Text = selectedAdapter is null
             ? "No adapter selected."
             : "Selected adapter: " + selectedAdapter.Description + " — only explicitly changed values are applied.";
-        foreach (var pair in driverControlCombos)
+        foreach (var (key, combo) in driverControlCombos)
         {
-            var combo = pair.Value;
             combo.Items.Clear();
             // An adapter setting with no state shows as "Unavailable" with no choices.
-            if (!driverStates.TryGetValue(pair.Key, out var state))
+            if (!driverStates.TryGetValue(key, out var state))
                 state = new("Unavailable", []);
             foreach (var choice in state.Choices) combo.Items.Add(choice);
             var matchingChoice = state.Choices.FirstOrDefault(c => c.Value == state.Current);

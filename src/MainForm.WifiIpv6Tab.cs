@@ -127,7 +127,7 @@ namespace FennoRio.TcpTweaker
             // RunWifiScan call.
             btnWifiScan.Click += (_, _) => RunWifiScan();
 
-            wifiScanCheckBox = new CheckBox
+            disableWlanAutoconnectCheckBox = new CheckBox
             {
                 Text = "Disable WLAN automatic connection (manual reconnection may be required)",
                 Font = Theme.BodyBoldFont,
@@ -136,11 +136,11 @@ namespace FennoRio.TcpTweaker
                 Margin = new Padding(16, 6, 0, 0)
             };
             // Fires on every Checked change, including changes made from code, so setting Checked
-            // programmatically also runs ToggleWifiBackgroundScan.
-            wifiScanCheckBox.CheckedChanged += (_, _) => ToggleWifiBackgroundScan();
+            // programmatically also runs ToggleWlanAutoconfig.
+            disableWlanAutoconnectCheckBox.CheckedChanged += (_, _) => ToggleWlanAutoconfig();
 
             btnScanRow.Controls.Add(btnWifiScan);
-            btnScanRow.Controls.Add(wifiScanCheckBox);
+            btnScanRow.Controls.Add(disableWlanAutoconnectCheckBox);
             wifiActionFlow.Controls.Add(btnScanRow);
 
             wifiActionFlow.Controls.Add(new Label

@@ -112,12 +112,12 @@ namespace FennoRio.TcpTweaker
 
         // Driver Properties
         private readonly Dictionary<string, ComboBox> driverControlCombos = new Dictionary<string, ComboBox>(StringComparer.OrdinalIgnoreCase);
-        private Label driverSubKeyLabel = null!;
+        private Label driverAdapterLabel = null!;
 
         // Wi-Fi & IPv6
         private DataGridView wifiGrid = null!;
         private Label wifiScanStatusLabel = null!;
-        private CheckBox wifiScanCheckBox = null!;
+        private CheckBox disableWlanAutoconnectCheckBox = null!;
         private Label ipv6StateLabel = null!;
 
         private readonly SplashScreenForm? splashScreen;

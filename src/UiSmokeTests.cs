@@ -49,9 +49,8 @@ internal static class UiSmokeTests
         var tabs = (TabControl)(typeof(MainForm).GetField("mainTabs", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!);
         var menu = (HorizontalTabMenu)(typeof(MainForm).GetField("mainSectionMenu", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(form)!);
         Size[] sizes = [new Size(1320, 860), new Size(1080, 720)];
-        for (var s = 0; s < sizes.Length; s++)
+        foreach (var size in sizes)
         {
-            var size = sizes[s];
             form.Size = size;
             for (var i = 0; i < tabs.TabPages.Count; i++)
             {
@@ -81,17 +80,10 @@ internal static class UiSmokeTests
             // a capture of the bottom.
             tabs.TabPages[i].AutoScrollPosition = new Point(0, 2000);
             Application.DoEvents();
-            var lower = new Bitmap(form.Width, form.Height);
-            try
-            {
-                form.DrawToBitmap(lower, new Rectangle(0, 0, form.Width, form.Height));
-                lower.Save(Path.Combine(root, $"tab-{i}-lower-{size.Width}.png"));
-                tabs.TabPages[i].AutoScrollPosition = Point.Empty;
-            }
-            finally
-            {
-                lower.Dispose();
-            }
+            using var lower = new Bitmap(form.Width, form.Height);
+            form.DrawToBitmap(lower, new Rectangle(0, 0, form.Width, form.Height));
+            lower.Save(Path.Combine(root, $"tab-{i}-lower-{size.Width}.png"));
+            tabs.TabPages[i].AutoScrollPosition = Point.Empty;
             }
         }
         Console.WriteLine($"Rendered {tabs.TabPages.Count} tabs at two window sizes. No write actions invoked.");
@@ -206,10 +198,10 @@ internal static class UiSmokeTests
         var inspectedWifi = field<bool?>("wifiAutoconfig");
         set("wifiAutoconfig", false);
         invokePrivate("UpdateWifiState");
-        Check(field<CheckBox>("wifiScanCheckBox").Checked, "Disabled WLAN state was not reflected.");
+        Check(field<CheckBox>("disableWlanAutoconnectCheckBox").Checked, "Disabled WLAN state was not reflected.");
         set("wifiAutoconfig", null);
         invokePrivate("UpdateWifiState");
-        Check(!field<CheckBox>("wifiScanCheckBox").Enabled && !field<CheckBox>("wifiScanCheckBox").Checked, "Non-WLAN selection retained old state.");
+        Check(!field<CheckBox>("disableWlanAutoconnectCheckBox").Enabled && !field<CheckBox>("disableWlanAutoconnectCheckBox").Checked, "Non-WLAN selection retained old state.");
         set("wifiAutoconfig", inspectedWifi);
         invokePrivate("UpdateWifiState");
         Console.WriteLine("PASS UI WLAN state and unavailable-adapter synchronization");
@@ -221,7 +213,7 @@ internal static class UiSmokeTests
 
         var first = new BackupSnapshot();
         var second = new BackupSnapshot();
-        List<(string Name, BackupSnapshot Snapshot)> items = [("older.json", first), ("newer.json", second)];
+        List<(string Path, BackupSnapshot Snapshot)> items = [("older.json", first), ("newer.json", second)];
         invokePrivate("SetBackupItems", items);
         var backups = field<ListBox>("backupsListBox");
         backups.SelectedIndex = 0;
@@ -268,7 +260,7 @@ internal static class UiSmokeTests
         // 10 Mbps at 20 ms is 25,000 bytes, below 64 KiB, as the tab shows.
         field<TextBox>("bdpSpeedBox").Text = "10";
         field<TextBox>("bdpLatencyBox").Text = "20";
-        invokePrivate("StageBdpRecommendation");
+        invokePrivate("StageBdpAutoTuningRecommendation");
         Check(pending["AutoTuningLevel"].NewValue == "highlyrestricted", "A BDP below 64 KiB did not stage highlyrestricted.");
         invokePrivate("ClearPendingChanges");
         Check(pending.Count == 0 && pendingList.Items.Count == 0 && field<ToolStripStatusLabel>("pendingCountLabel").Text == "Pending changes: 0", "Clear left staged changes.");
