@@ -144,12 +144,12 @@ public static class DriverInspection
     public static Dictionary<string, DriverPropertyState> Read(string path)
     {
         var result = new Dictionary<string, DriverPropertyState>();
-        using var adapter = path is null ? null : Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
+        using var driverKey = path is null ? null : Microsoft.Win32.Registry.LocalMachine.OpenSubKey(path);
         foreach (var tweak in Catalog.DriverTweaks)
         {
-            var current = adapter?.GetValue(tweak.Keyword)?.ToString() ?? "Unavailable";
+            var current = driverKey?.GetValue(tweak.Keyword)?.ToString() ?? "Unavailable";
             var choices = new List<DriverChoice>();
-            using var descriptor = adapter?.OpenSubKey(@"Ndi\Params\" + tweak.Keyword);
+            using var descriptor = driverKey?.OpenSubKey(@"Ndi\Params\" + tweak.Keyword);
             using var enumeration = descriptor?.OpenSubKey(@"enum");
             // An unreadable current value leaves the choices empty, which makes CanEdit false.
             if (current != "Unavailable" && enumeration is not null)

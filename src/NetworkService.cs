@@ -90,14 +90,14 @@ public static class NetworkService
         foreach (var key in TcpInspection.Keys) values[key.Key] = netsh[key.Value];
         // A throttling index of -1, ffffffff or anything containing "Disabled" is shown in one
         // form, matching the form ReadDwordHex produces.
-        string Throttle(string current)
+        string FormatThrottlingIndex(string current)
             => current == "-1" || current.Contains("Disabled", StringComparison.OrdinalIgnoreCase) || current.Contains("ffffffff", StringComparison.OrdinalIgnoreCase) ? "disabled: ffffffff" : current;
         string netThrottleRaw = ReadDwordHex(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "NetworkThrottlingIndex", "10");
-        values["NetworkThrottlingIndex"] = Throttle(netThrottleRaw);
-        string Sr(string current)
+        values["NetworkThrottlingIndex"] = FormatThrottlingIndex(netThrottleRaw);
+        string FormatSystemResponsiveness(string current)
             => current switch { "10" => "optimal: 10", "0" => "legacy: 0 (effective 20)", "20" => "default: 20", _ => current };
         string systemResponsiveness = ReadDword(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Multimedia\SystemProfile", "SystemResponsiveness", "20");
-        values["SystemResponsiveness"] = Sr(systemResponsiveness);
+        values["SystemResponsiveness"] = FormatSystemResponsiveness(systemResponsiveness);
         values["DefaultTTL"] = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "DefaultTTL", "64");
         values["EnableICMPRedirect"] = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "EnableICMPRedirect", "1");
         values["SynAttackProtect"] = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "SynAttackProtect", "1");
@@ -106,8 +106,8 @@ public static class NetworkService
         values["TcpWindowSize"] = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "TcpWindowSize", "Default (Auto)");
         values["GlobalMaxTcpWindowSize"] = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "GlobalMaxTcpWindowSize", "Default (Auto)");
 
-        string lsc = ReadDword(@"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", "LargeSystemCache", "0");
-        values["LargeSystemCache"] = lsc == "1" ? "enabled: 1" : "default: 0";
+        string largeSystemCache = ReadDword(@"SYSTEM\CurrentControlSet\Control\Session Manager\Memory Management", "LargeSystemCache", "0");
+        values["LargeSystemCache"] = largeSystemCache == "1" ? "enabled: 1" : "default: 0";
         string size = ReadDword(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "Size", "1");
         values["LanmanServerSize"] = size switch { "3" => "optimized: 3", "2" => "balanced: 2", _ => "default: 1" };
         // These duplicate entries let callers look up the same setting under either name.
@@ -123,12 +123,12 @@ public static class NetworkService
         string nonBest = ReadDword(@"SOFTWARE\Policies\Microsoft\Windows\Psched", "NonBestEffortLimit", "Default (20%)");
         // A zero limit is stored as "0" whether the value reads 0 or 0%.
         values["NonBestEffortLimit"] = nonBest == "0" || nonBest == "0%" ? "0" : nonBest;
-        string qos = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\QoS", "Do not use NLA", "Default (0)");
-        values["DoNotUseNLA"] = qos == "1" ? "optimal: 1" : "default: 0";
+        string doNotUseNla = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\QoS", "Do not use NLA", "Default (0)");
+        values["DoNotUseNLA"] = doNotUseNla == "1" ? "optimal: 1" : "default: 0";
         values["MaxConnectionsPerServer"] = ReadDword(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_MAXCONNECTIONSPERSERVER", "explorer.exe", "Default (6)");
         values["MaxConnectionsPer1_0Server"] = ReadDword(@"SOFTWARE\Microsoft\Internet Explorer\MAIN\FeatureControl\FEATURE_MAXCONNECTIONSPER1_0SERVER", "explorer.exe", "Default (4)");
-        string ch = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "EnableTCPChimney", "0");
-        values["Chimney"] = ch == "1" ? "enabled" : "disabled";
+        string chimney = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "EnableTCPChimney", "0");
+        values["Chimney"] = chimney == "1" ? "enabled" : "disabled";
         string dca = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "EnableDCA", "1");
         values["EnableDCA"] = dca == "0" ? "disabled" : "enabled";
         string taskOffload = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "DisableTaskOffload", "0");
@@ -139,8 +139,7 @@ public static class NetworkService
         values["EnablePMTUBHDetect"] = pmtubh == "1" ? "1 (Enabled)" : "0 (Disabled)";
         string tos = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "DisableUserTOSSetting", "0");
         values["DisableUserTOSSetting"] = tos == "1" ? "1 (Blocked)" : "0 (Allowed)";
-        string dtos = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "DefaultTOSValue", "0");
-        values["DefaultTOSValue"] = dtos;
+        values["DefaultTOSValue"] = ReadDword(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters", "DefaultTOSValue", "0");
         // These are placeholders here; the real offload values are filled in per adapter by
         // ReadAdapterSettings.
         values["LargeSendOffload"] = "Unavailable";
@@ -152,12 +151,9 @@ public static class NetworkService
     {
         Dictionary<string, string> values = new(StringComparer.OrdinalIgnoreCase);
         string iface = @"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + adapterId;
-        string ack = ReadDword(iface, "TcpAckFrequency", "default: n/a");
-        values["TcpAckFrequency"] = ack;
-        string noDelay = ReadDword(iface, "TCPNoDelay", "default: n/a");
-        values["TCPNoDelay"] = noDelay;
-        string delAck = ReadDword(iface, "TcpDelAckTicks", "default: n/a");
-        values["TcpDelAckTicks"] = delAck;
+        values["TcpAckFrequency"] = ReadDword(iface, "TcpAckFrequency", "default: n/a");
+        values["TCPNoDelay"] = ReadDword(iface, "TCPNoDelay", "default: n/a");
+        values["TcpDelAckTicks"] = ReadDword(iface, "TcpDelAckTicks", "default: n/a");
         values["MTU"] = ReadDword(iface, "MTU", "Default (1500)");
         values["TcpWindowSize"] = ReadDword(iface, "TcpWindowSize", "default: n/a");
 
@@ -166,12 +162,12 @@ public static class NetworkService
         {
             // Both groups are read the same way: the *Lso keywords form one group and all other
             // offload keywords form the other, and properties the driver lacks are dropped.
-            string[] values2 = driver is null ? [] : RecoveryService.OffloadKeywords.Where(k => k.StartsWith("*Lso", StringComparison.Ordinal) == lso)
+            string[] offloadValues = driver is null ? [] : RecoveryService.OffloadKeywords.Where(k => k.StartsWith("*Lso", StringComparison.Ordinal) == lso)
                 .Select(k => ReadDriverProperty(driver, k, "Unavailable")).Where(v => v != "Unavailable").ToArray();
             // The group reads "enabled" only when every present value is the on value, which is 1
             // for LSO and 3 for checksum. All zeros gives "disabled", and anything else gives
             // "Mixed".
-            values[lso ? "LargeSendOffload" : "ChecksumOffload"] = values2.Length == 0 ? "Unavailable" : values2.All(v => v == "0") ? "disabled" : values2.All(v => v == (lso ? "1" : "3")) ? "enabled" : "Mixed";
+            values[lso ? "LargeSendOffload" : "ChecksumOffload"] = offloadValues.Length == 0 ? "Unavailable" : offloadValues.All(v => v == "0") ? "disabled" : offloadValues.All(v => v == (lso ? "1" : "3")) ? "enabled" : "Mixed";
         }
         return values;
     }
@@ -342,9 +338,9 @@ public static class NetworkService
         // not covered by the settings journal.
         var checkpoint = CreateRestorePoint();
         if (!checkpoint.ok) throw new InvalidOperationException("Reset aborted: " + checkpoint.message);
-        string output = RunCommand("netsh", "winsock reset");
-        string output2 = RunCommand("netsh", "int ip reset");
-        return "Reset commands completed. Restart required. Full recovery uses Windows System Restore, not a settings snapshot." + Environment.NewLine + output + Environment.NewLine + output2;
+        string winsockOutput = RunCommand("netsh", "winsock reset");
+        string ipResetOutput = RunCommand("netsh", "int ip reset");
+        return "Reset commands completed. Restart required. Full recovery uses Windows System Restore, not a settings snapshot." + Environment.NewLine + winsockOutput + Environment.NewLine + ipResetOutput;
     }
 
     /// <summary>
@@ -381,8 +377,8 @@ public static class NetworkService
     public static (bool ok, string message) ApplyGameQosPolicy(QosGameProfile profile) => Attempt(
         () => VerifiedOperations.Qos(profile, true), "Application-owned QoS policy verified.");
 
-    public static (bool ok, string message) RemoveGameQosPolicy(string gameName) => Attempt(
-        () => VerifiedOperations.Qos(Catalog.QosProfiles.Single(p => "FennoRio-" + p.Id == gameName), false),
+    public static (bool ok, string message) RemoveGameQosPolicy(string policyName) => Attempt(
+        () => VerifiedOperations.Qos(Catalog.QosProfiles.Single(p => "FennoRio-" + p.Id == policyName), false),
         "Application-owned QoS policy removal verified.");
 
     // --- NIC TWEAKING METHODS ---
@@ -491,7 +487,7 @@ public static class NetworkService
         return WifiInspection.Read(CommandRunner.InspectionCancellation.Value);
     }
 
-    public static (bool ok, string message) SetWifiBackgroundScan(string interfaceName, bool enabled) =>
+    public static (bool ok, string message) SetWlanAutoconfig(string interfaceName, bool enabled) =>
         Attempt(() => VerifiedOperations.Wifi(RecoveryService.IdForName(interfaceName), enabled), enabled ?
             "WLAN automatic connection enabled and verified." : "WLAN automatic connection disabled and verified. Windows will not automatically connect this adapter.");
 

@@ -241,7 +241,7 @@ namespace FennoRio.TcpTweaker
                                 // trusting the stored path.
                                 target = NetworkService.FindDriverSubKey(item.AdapterId) ?? throw new InvalidOperationException("Original adapter is missing.");
                             }
-                            else if (target.StartsWith(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\", StringComparison.OrdinalIgnoreCase) && !NetworkService.GetNetworkAdapters().Any(a => a.Id.Equals(target[(TcpPath.Length + 12)..], StringComparison.OrdinalIgnoreCase)))
+                            else if (target.StartsWith(TcpPath + @"\Interfaces\", StringComparison.OrdinalIgnoreCase) && !NetworkService.GetNetworkAdapters().Any(a => a.Id.Equals(target[(TcpPath.Length + 12)..], StringComparison.OrdinalIgnoreCase)))
                             {
                                 throw new InvalidOperationException("Original adapter is missing.");
                             }

@@ -44,5 +44,5 @@ public static class TcpInspection
     /// Extracts the numeric token from a choice: "-3" stays "-3", "Normal: 4" gives "4", and "2
     /// (Restricted)" gives "2". Anything else is trimmed and lowercased.
     /// </summary>
-    internal static string ChoiceToken(string value){if(Regex.IsMatch(value,@"^-?\d+$"))return value;var res=Regex.Match(value,@":\s*(-?\d+)\s*$");if(res.Success)return res.Groups[1].Value;var start=Regex.Match(value,@"^(-?\d+)\s*\(");return start.Success?start.Groups[1].Value:value.Trim().ToLowerInvariant();}
+    internal static string ChoiceToken(string value){if(Regex.IsMatch(value,@"^-?\d+$"))return value;var suffixMatch=Regex.Match(value,@":\s*(-?\d+)\s*$");if(suffixMatch.Success)return suffixMatch.Groups[1].Value;var prefixMatch=Regex.Match(value,@"^(-?\d+)\s*\(");return prefixMatch.Success?prefixMatch.Groups[1].Value:value.Trim().ToLowerInvariant();}
 }

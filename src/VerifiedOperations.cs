@@ -30,12 +30,12 @@ public static class VerifiedOperations
         // 576 is the IPv4 minimum datagram size every host must accept; 9000 is a common
         // jumbo-frame ceiling.
         if (value is < 576 or > 9000) throw new ArgumentOutOfRangeException(nameof(value), "IPv4 MTU must be 576–9000.");
-        var common = RecoveryService.AdapterScript(id);
+        var adapterScript = RecoveryService.AdapterScript(id);
         // Both stores are captured before either is written, so a parse failure leaves the adapter
         // untouched.
         foreach (var store in new[] { "PersistentStore", "ActiveStore" })
         {
-            var output = CommandRunner.PowerShell(common + $"Get-NetIPInterface -InterfaceIndex $a.ifIndex -AddressFamily IPv4 -PolicyStore {store} | Select-Object -ExpandProperty NlMtuBytes");
+            var output = CommandRunner.PowerShell(adapterScript + $"Get-NetIPInterface -InterfaceIndex $a.ifIndex -AddressFamily IPv4 -PolicyStore {store} | Select-Object -ExpandProperty NlMtuBytes");
             if (!int.TryParse(output, out _)) throw new InvalidOperationException("MTU state unavailable.");
             BackupService.Record(new RecoveryEntry("mtu", id, store, output, true));
         }
@@ -62,7 +62,7 @@ public static class VerifiedOperations
     private static void DnsAddresses(string id, string[] addresses)
     {
         foreach (var value in addresses) if (!IPAddress.TryParse(value, out var address) || address.AddressFamily != AddressFamily.InterNetwork) throw new ArgumentException("Invalid DNS recovery address.");
-        var common = RecoveryService.AdapterScript(id);
+        var adapterScript = RecoveryService.AdapterScript(id);
         string original;
         // The key is closed before PowerShell changes it, so the readback below opens it afresh.
         using (var key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Tcpip\Parameters\Interfaces\" + id)
@@ -75,10 +75,10 @@ public static class VerifiedOperations
         // Addresses are quoted as PowerShell literals even though they were already validated as
         // IPv4.
         var target = addresses.Length == 0 ? "-ResetServerAddresses" : "-ServerAddresses @(" + string.Join(',', addresses.Select(Ps)) + ")";
-        CommandRunner.PowerShell(common + "Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4 | Set-DnsClientServerAddress " + target);
+        CommandRunner.PowerShell(adapterScript + "Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4 | Set-DnsClientServerAddress " + target);
         if (addresses.Length != 0)
         {
-            var after = CommandRunner.PowerShell(common + "(Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4).ServerAddresses -join ','");
+            var after = CommandRunner.PowerShell(adapterScript + "(Get-DnsClientServerAddress -InterfaceIndex $a.ifIndex -AddressFamily IPv4).ServerAddresses -join ','");
             if (after != string.Join(',', addresses)) throw new IOException("DNS readback failed.");
         }
         else
@@ -93,13 +93,13 @@ public static class VerifiedOperations
     public static bool ReadIpv6(string id) => bool.Parse(CommandRunner.PowerShell(RecoveryService.AdapterScript(id) + "(Get-NetAdapterBinding -Name ([WildcardPattern]::Escape($a.Name)) -IncludeHidden -ComponentID ms_tcpip6).Enabled"));
     public static void Ipv6(string id, bool enabled)
     {
-        var common = RecoveryService.AdapterScript(id);
-        var selector = common + "(Get-NetAdapterBinding -Name ([WildcardPattern]::Escape($a.Name)) -IncludeHidden -ComponentID ms_tcpip6).Enabled";
+        var adapterScript = RecoveryService.AdapterScript(id);
+        var selector = adapterScript + "(Get-NetAdapterBinding -Name ([WildcardPattern]::Escape($a.Name)) -IncludeHidden -ComponentID ms_tcpip6).Enabled";
         var original = CommandRunner.PowerShell(selector);
         if (!bool.TryParse(original, out _)) throw new IOException("IPv6 binding state unavailable.");
         BackupService.Record(new RecoveryEntry("ipv6", id, "binding", original, true));
         // Yields "$true" or "$false" for PowerShell.
-        CommandRunner.PowerShell(common + "Set-NetAdapterBinding -Name ([WildcardPattern]::Escape($a.Name)) -IncludeHidden -ComponentID ms_tcpip6 -Enabled $" + enabled.ToString().ToLowerInvariant());
+        CommandRunner.PowerShell(adapterScript + "Set-NetAdapterBinding -Name ([WildcardPattern]::Escape($a.Name)) -IncludeHidden -ComponentID ms_tcpip6 -Enabled $" + enabled.ToString().ToLowerInvariant());
         // bool.ToString returns "True"/"False", matching PowerShell's output casing.
         if (CommandRunner.PowerShell(selector) != enabled.ToString()) throw new IOException("IPv6 binding readback failed.");
     }
