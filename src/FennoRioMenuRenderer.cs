@@ -2,10 +2,6 @@ using System.Drawing.Drawing2D;
 
 namespace FennoRio.TcpTweaker;
 
-/// <summary>
-/// These selected and pressed colours are the same literals the renderer fills with, so keep both
-/// places in step.
-/// </summary>
 public sealed class FennoRioColorTable : ProfessionalColorTable
 {
     public override Color MenuItemSelected => Color.FromArgb(232, 242, 255);
@@ -58,7 +54,7 @@ public sealed class FennoRioMenuRenderer : ToolStripProfessionalRenderer
         if (e.Item.Selected || e.Item.Pressed)
         {
             using (GraphicsPath path = Theme.CreateRoundedPath(new Rectangle(2, 1, e.Item.Width - 4, e.Item.Height - 2), 4))
-            using (SolidBrush fillBrush = new(e.Item.Pressed ? Color.FromArgb(215, 232, 252) : Color.FromArgb(232, 242, 255)))
+            using (SolidBrush fillBrush = new(e.Item.Pressed ? ColorTable.MenuItemPressedGradientBegin : ColorTable.MenuItemSelected))
             using (Pen borderPen = new(Theme.Cobalt, 1f))
             {
                 e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;

@@ -67,10 +67,9 @@ public sealed class ModernGroupCard : Panel
 
         using (Pen accentPen = new(AccentColor, 3.5f) { StartCap = LineCap.Round, EndCap = LineCap.Round })
         {
-            // This is the end x of the line, not its length. The line runs from x 16 to at most x
-            // 100. On a 300 px card it ends at 100.
-            int lineWidth = Math.Min(100, Width - 28);
-            e.Graphics.DrawLine(accentPen, 16, 3, lineWidth, 3);
+            // The line runs from x 16 to at most x 100. On a 300 px card it ends at 100.
+            int lineEndX = Math.Min(100, Width - 28);
+            e.Graphics.DrawLine(accentPen, 16, 3, lineEndX, 3);
         }
 
         string header = string.IsNullOrEmpty(Icon) ? Title : $"{Icon}  {Title}";
@@ -156,11 +155,11 @@ public sealed class ModernTabControl : TabControl
                 g.FillRectangle(accentBrush, tabRect.X + 1, tabRect.Y, tabRect.Width - 2, 3);
             }
 
-            using (Pen leftBorder = new(Theme.Border))
+            using (Pen borderPen = new(Theme.Border))
             {
-                g.DrawLine(leftBorder, tabRect.Left, tabRect.Top, tabRect.Left, tabRect.Bottom);
+                g.DrawLine(borderPen, tabRect.Left, tabRect.Top, tabRect.Left, tabRect.Bottom);
                 // Rectangle.Right is exclusive, so the right border goes one pixel inside it.
-                g.DrawLine(leftBorder, tabRect.Right - 1, tabRect.Top, tabRect.Right - 1, tabRect.Bottom);
+                g.DrawLine(borderPen, tabRect.Right - 1, tabRect.Top, tabRect.Right - 1, tabRect.Bottom);
             }
         }
         else
@@ -339,7 +338,7 @@ public sealed class TabItemButton : Button
 {
     private readonly HorizontalTabMenu parentMenu;
 
-    private readonly int tabIndex;
+    private readonly int pageIndex;
 
     private bool isHovered;
 
@@ -352,7 +351,7 @@ public sealed class TabItemButton : Button
         AccessibleName = text;
         AccessibleRole = AccessibleRole.PageTab;
         parentMenu = menu;
-        tabIndex = index;
+        pageIndex = index;
         Font = Theme.BodyBoldFont;
         Cursor = Cursors.Hand;
         Margin = new Padding(2, 2, 2, 0);
@@ -414,11 +413,11 @@ public sealed class TabItemButton : Button
                 g.FillRectangle(accentBrush, 0, 0, Width, 3);
             }
 
-            using (Pen leftBorder = new(Theme.Border))
+            using (Pen borderPen = new(Theme.Border))
             {
-                g.DrawLine(leftBorder, 0, 0, 0, Height - 1);
-                g.DrawLine(leftBorder, Width - 1, 0, Width - 1, Height - 1);
-                g.DrawLine(leftBorder, 0, 0, Width - 1, 0);
+                g.DrawLine(borderPen, 0, 0, 0, Height - 1);
+                g.DrawLine(borderPen, Width - 1, 0, Width - 1, Height - 1);
+                g.DrawLine(borderPen, 0, 0, Width - 1, 0);
             }
 
             TextRenderer.DrawText(g, Text, Font, itemRect, parentMenu.ActiveTextColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
@@ -426,9 +425,9 @@ public sealed class TabItemButton : Button
         else
         {
             // Hover changes only inactive buttons. Active ones ignore it.
-            using (SolidBrush hoverBrush = new(isHovered ? parentMenu.HoverColor : Color.FromArgb(238, 244, 250)))
+            using (SolidBrush backgroundBrush = new(isHovered ? parentMenu.HoverColor : Color.FromArgb(238, 244, 250)))
             {
-                g.FillRectangle(hoverBrush, itemRect);
+                g.FillRectangle(backgroundBrush, itemRect);
             }
 
             using (Pen borderPen = new(Theme.LightBorder))

@@ -49,8 +49,8 @@ public sealed class SplashScreenForm : Form
         // four-pixel orange strip along the top edge.
         panel.Paint += (s, e) =>
         {
-            using var accentBrush = new Pen(Theme.Border, 1);
-            e.Graphics.DrawRectangle(accentBrush, 0, 0, Width - 1, Height - 1);
+            using var borderPen = new Pen(Theme.Border, 1);
+            e.Graphics.DrawRectangle(borderPen, 0, 0, Width - 1, Height - 1);
 
             // Top banner accent border
             using var topBrush = new SolidBrush(Theme.Orange);
@@ -117,7 +117,7 @@ public sealed class SplashScreenForm : Form
         var lblCopyright = new Label
         {
             Text = "© 2026 FennoRio.com. All rights reserved.",
-            Font = new Font("Segoe UI", 9.5F),
+            Font = Theme.BodyFont,
             ForeColor = Theme.Muted,
             AutoSize = true,
             Location = new Point(28, 296)

@@ -316,20 +316,20 @@ public sealed class GradientHeaderPanel : Panel
         e.Graphics.FillRectangle(gradBrush, ClientRectangle);
 
         // Paint exact solid flat color accent segments at bottom edge (Orange, Turquoise, Blue)
-        int h = 4;
-        int y = Height - h;
-        int width = Width / 3;
+        int stripHeight = 4;
+        int y = Height - stripHeight;
+        int segmentWidth = Width / 3;
 
         using var orangeBrush = new SolidBrush(Theme.Orange);
-        e.Graphics.FillRectangle(orangeBrush, 0, y, width, h);
+        e.Graphics.FillRectangle(orangeBrush, 0, y, segmentWidth, stripHeight);
 
         using var tealBrush = new SolidBrush(Theme.Turquoise);
-        e.Graphics.FillRectangle(tealBrush, width, y, width, h);
+        e.Graphics.FillRectangle(tealBrush, segmentWidth, y, segmentWidth, stripHeight);
 
         using var blueBrush = new SolidBrush(Theme.Blue);
         // The last segment takes whatever width is left over, so rounding in Width / 3 leaves no
         // unpainted gap. For example, 100 px gives 33, 33 and 34.
-        e.Graphics.FillRectangle(blueBrush, width * 2, y, Width - width * 2, h);
+        e.Graphics.FillRectangle(blueBrush, segmentWidth * 2, y, Width - segmentWidth * 2, stripHeight);
     }
 }
 
