@@ -74,13 +74,13 @@ internal static class RepairRegressionTests
         test("QoS refuses every unsupported external policy modification", () =>
         {
             var profile = Catalog.QosProfiles[0];
-            var current = QosOwnership.Expected(profile);
-            QosOwnership.Validate(profile, JsonSerializer.Serialize(current));
+            var expected = QosOwnership.Expected(profile);
+            QosOwnership.Validate(profile, JsonSerializer.Serialize(expected));
             // Each property is altered one at a time, so every single field is shown to be checked
             // and none are ignored.
-            foreach (var key in current.Keys)
+            foreach (var key in expected.Keys)
             {
-                var changed = new Dictionary<string, string>(current);
+                var changed = new Dictionary<string, string>(expected);
                 changed[key] = "unexpected";
                 Unsafe(() => QosOwnership.Validate(profile, JsonSerializer.Serialize(changed)));
             }
@@ -105,9 +105,9 @@ internal static class RepairRegressionTests
         {
             // Only the JSON values and the lines starting with "set global" are meant to be read;
             // the heading and the datacenter template line are ignored.
-            var output = "localized heading\nset global rss=enabled initialrto=2000\nset supplemental template=datacenter minrto=50";
-            var valid = "{\"minrto\":\"200\",\"congestionprovider\":\"CUBIC\",\"heuristics\":\"Disabled\"}";
-            var values = TcpInspection.Parse(output, valid);
+            var dump = "localized heading\nset global rss=enabled initialrto=2000\nset supplemental template=datacenter minrto=50";
+            var templateJson = "{\"minrto\":\"200\",\"congestionprovider\":\"CUBIC\",\"heuristics\":\"Disabled\"}";
+            var values = TcpInspection.Parse(dump, templateJson);
             // Congestion provider values come back lowercased, and a key found in neither source
             // is reported as "Unavailable".
             assert(values["minrto"] == "200" && values["congestionprovider"] == "cubic"
@@ -147,7 +147,7 @@ internal static class RepairRegressionTests
         test("Native WLAN decoding preserves two BSSIDs for one SSID", () =>
         {
             // The 360-byte entry is zero-filled so every field not written below reads as zero.
-            const int entrySize = 360;
+            const int entrySize = WifiInspection.BssEntrySize;
             IntPtr entry = Marshal.AllocHGlobal(entrySize);
             try
             {

@@ -22,7 +22,7 @@ public static class SelfTests
         // this path and name, enforcing that the original is journaled before the write.
         RecoveryService.RegistryWriter = (p, n, v, k) =>
         {
-            Assert(BackupService.LoadAllBackups().Any(b => b.Item2.Recovery.Any(e => e.Target == p && e.Name == n)), "Write occurred before backup");
+            Assert(BackupService.LoadAllBackups().Any(b => b.Snapshot.Recovery.Any(e => e.Target == p && e.Name == n)), "Write occurred before backup");
             // Values are stored JSON-serialized with their kind as an int, so a DWORD 65535 is
             // kept as "65535" and a string as a quoted JSON string.
             registry[(p, n)] = new RecoveryEntry("registry", p, n, v == null ? "" : System.Text.Json.JsonSerializer.Serialize(v), v != null, (int)k, "");
@@ -127,9 +127,9 @@ public static class SelfTests
         {
             var s = BackupService.CreateSnapshot(new Dictionary<string, string>(), "automatic");
             using (BackupService.BeginJournal(s)) BackupService.Record(new RecoveryEntry("tcp", "global", "rss", "enabled", true, 0, ""));
-            var record = BackupService.LoadAllBackups().Single(b => b.Item2.Id == s.Id);
+            var record = BackupService.LoadAllBackups().Single(b => b.Snapshot.Id == s.Id);
             var path = Path.Combine(directory, "export.json");
-            Assert(BackupService.ExportBackup(record.Item1, path));
+            Assert(BackupService.ExportBackup(record.Path, path));
             var imported = BackupService.ImportBackup(path);
             // An import must keep the one recorded entry but get a new Id, so it never collides
             // with the snapshot it came from.
@@ -147,9 +147,9 @@ public static class SelfTests
                 BackupService.Record(new RecoveryEntry("tcp", "global", "rsc", "enabled", true, 0, ""));
             }
             Assert(inner.Recovery.Single().Name == "rss" && outer.Recovery.Single().Name == "rsc");
-            var stored = BackupService.LoadAllBackups().Single(b => b.Item2.Id == outer.Id).Item1;
+            var stored = BackupService.LoadAllBackups().Single(b => b.Snapshot.Id == outer.Id).Path;
             File.WriteAllText(stored, File.ReadAllText(stored).Replace("\"enabled\"", "\"disabled\""));
-            Assert(BackupService.LoadAllBackups().All(b => b.Item2.Id != outer.Id));
+            Assert(BackupService.LoadAllBackups().All(b => b.Snapshot.Id != outer.Id));
         });
         Test("MTU 1500 path", () => Assert(NetworkService.ProbeMtuAsync(_ => Task.FromResult(IPStatus.Success)).GetAwaiter().GetResult() == 1500));
         // The 28 added to the payload is the IPv4 and ICMP header size, so a 1252-byte payload
@@ -277,9 +277,9 @@ public static class SelfTests
         {
             var original = RecoveryService.ReadTcp("rsc");
             var journal = Journal(() => RecoveryService.SetTcp("rsc", original == "enabled" ? "disabled" : "enabled"));
-            var stored = BackupService.LoadAllBackups().Count;
+            var backupCount = BackupService.LoadAllBackups().Count;
             RecoveryService.Restore(journal);
-            Assert(RecoveryService.ReadTcp("rsc") == original && BackupService.LoadAllBackups().Count == stored + 1);
+            Assert(RecoveryService.ReadTcp("rsc") == original && BackupService.LoadAllBackups().Count == backupCount + 1);
         }));
         Test("Unknown netsh command and invalid TCP value are failures", () =>
         {
@@ -289,8 +289,8 @@ public static class SelfTests
         Test("Operations and their failures are written to the audit log", () =>
         {
             var (ok, message) = NetworkService.Attempt(() => { }, "Audit log fixture.");
-            var (failed, _) = NetworkService.Attempt(() => throw new IOException("audit failure fixture"), "Unreached.");
-            Assert(ok && !failed && BackupService.ReadAuditLogs().Contains(message) && BackupService.ReadAuditLogs().Contains("Operation failed: audit failure fixture"));
+            var (throwingAttemptOk, _) = NetworkService.Attempt(() => throw new IOException("audit failure fixture"), "Unreached.");
+            Assert(ok && !throwingAttemptOk && BackupService.ReadAuditLogs().Contains(message) && BackupService.ReadAuditLogs().Contains("Operation failed: audit failure fixture"));
         });
         Test("Restore point is created and verified by sequence number", () => Preserving("powershell.json", () =>
             Assert(NetworkService.CreateRestorePoint().ok)));
