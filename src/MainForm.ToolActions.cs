@@ -494,7 +494,7 @@ public sealed partial class MainForm
         var policyName = qosActiveListBox.SelectedItem.ToString() ?? "";
         // Only application-owned policy names are sent for removal; the "none configured" and
         // "QoS unavailable" rows are placeholders.
-        if (string.IsNullOrWhiteSpace(policyName) || !policyName.StartsWith("FennoRio-", StringComparison.Ordinal)) return;
+        if (!policyName.StartsWith("FennoRio-", StringComparison.Ordinal)) return;
         if (!isAdministrator)
         {
             MessageBox.Show(this, "Administrator privileges are required to remove QoS policies.", "Elevation Required", MessageBoxButtons.OK, MessageBoxIcon.Warning);
