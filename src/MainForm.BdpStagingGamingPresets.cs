@@ -97,8 +97,8 @@ namespace FennoRio.TcpTweaker
         }
 
         /// <summary>
-        /// Same input parsing and BDP math as StageBdpAutoTuningRecommendation, but it stages a receive
-        /// window size. Both methods must stay in step if the unit handling changes.
+        /// Same input parsing and BDP math as StageBdpAutoTuningRecommendation, but it stages a
+        /// receive window size. Both methods must stay in step if the unit handling changes.
         /// </summary>
         private void StageBdpRwinRecommendation()
         {

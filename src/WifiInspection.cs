@@ -12,8 +12,8 @@ public static class WifiInspection{internal const int BssEntrySize=360;internal 
  /// </summary>
  public static WifiScanResult Read(CancellationToken cancellationToken=default){nint handle;Check(WlanOpenHandle(2,0,out _,out handle));try{nint list;Check(WlanEnumInterfaces(handle,0,out list));try{int interfaceCount=Marshal.ReadInt32(list);if(interfaceCount<0||interfaceCount>256)throw new InvalidDataException("Invalid WLAN interface list.");
  // A failing adapter is recorded in scanErrors and skipped so the rest still scan. The count check
- // uses long so that count*BssEntrySize cannot overflow before it is compared with the bytes after the
- // 8-byte header.
+ // uses long so that count*BssEntrySize cannot overflow before it is compared with the bytes
+ // after the 8-byte header.
  var networks=new List<WifiNetworkInfo>();var scanErrors=new List<string>();int scanned=0;for(int i=0;i<interfaceCount;i++){cancellationToken.ThrowIfCancellationRequested();var id=Marshal.PtrToStructure<Guid>(IntPtr.Add(list,8+i*InterfaceEntrySize));try{nint bss;Check(WlanGetNetworkBssList(handle,ref id,0,3,false,0,out bss));try{int size=Marshal.ReadInt32(bss);int count=Marshal.ReadInt32(bss,4);if(size<8||count<0||(long)count*BssEntrySize>size-8)throw new InvalidDataException("Invalid WLAN BSS list.");for(int j=0;j<count;j++)networks.Add(ReadEntry(IntPtr.Add(bss,8+j*BssEntrySize)));scanned++;}finally{WlanFreeMemory(bss);}}catch(Exception ex) when(ex is Win32Exception||ex is InvalidDataException){scanErrors.Add(id+": "+ex.Message);}}
  // Throws only when adapters exist and none could be read. No adapters gives an empty result.
  // Entries repeating SSID, BSSID and channel are dropped.
